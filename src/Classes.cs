@@ -2,6 +2,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Drawing.Imaging;
 using System.Drawing;
 using System.IO.Compression;
@@ -16,7 +17,6 @@ using System.Windows.Threading;
 using System.Xml.Linq;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
-using Font = UglyToad.PdfPig.Content.Font;
 using Point = System.Windows.Point;
 using Rectangle = System.Drawing.Rectangle;
 
@@ -138,4 +138,110 @@ namespace PDFNET
         }
 
     }
+
+    /// <summary>
+    /// 表示中の1ページ。PageImage 以外は paging 用 JSON で PDFNETWorker に渡る。
+    /// </summary>
+    public class PageInfo : INotifyPropertyChanged
+    {
+        [JsonIgnore]
+        public ImageSource? PageImage { get; set; }
+        // 番号と回転（0/90/180/270）は表示が追従するよう通知する
+        private int _pageNumber;
+        public int PageNumber
+        {
+            get => _pageNumber;
+            set { _pageNumber = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(PageNumber))); }
+        }
+        public int OriginalPageNumber { get; set; }
+        private int _rotation;
+        public int Rotation
+        {
+            get => _rotation;
+            set { _rotation = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Rotation))); }
+        }
+        public double WidthPt { get; set; }
+        public double HeightPt { get; set; }
+        public event PropertyChangedEventHandler? PropertyChanged;
+    }
+
+    // pdf2png / imageonly の1ページ（Bytes は JSON では base64）
+    public class PageRawInfo
+    {
+        public byte[] Bytes { get; set; } = Array.Empty<byte>();
+        public int OriginalPageNumber { get; set; }
+        public int Rotation { get; set; }
+        public double WidthPt { get; set; }
+        public double HeightPt { get; set; }
+    }
+
+    // makeblankpage の標準出力
+    public class WorkerResult
+    {
+        public List<PageInfo> PageInfo { get; set; } = new();
+    }
+
+    // getpagesizes の用紙（ポイント）
+    public class PaperInfo
+    {
+        public string Name { get; set; } = "";
+        public double Width { get; set; }
+        public double Height { get; set; }
+    }
+
+    // gettagtext の1ページ分
+    public class PdfPageTextInfo
+    {
+        public int PageNumber { get; set; }
+        public List<PdfTagText> Items { get; set; } = new();
+    }
+    public class PdfTagText
+    {
+        public string? Tag { get; set; }
+        public string? Text { get; set; }
+    }
+
+    public enum HitType { PdfText, FileName, Separator }
+
+    // 検索結果（ComboBox にはそのまま表示されるので ToString が表示文字列）
+    public class SearchHit
+    {
+        public HitType Type { get; set; }
+        public string? FilePath { get; set; }
+        public TreeItem? Node { get; set; }
+        public int PageNumber { get; set; }
+        public UglyToad.PdfPig.Core.PdfRectangle Rect { get; set; }
+        public string? Text { get; set; }
+        public override string ToString() => Text ?? "";
+    }
+
+    public enum CanvasMode { None, Stamp, DrawText, DrawRectangle, Line }
+
+    // 暗号化設定（空きスロットは UserPassword == null かつ Permissions == 0）
+    public class PdfEncryptionSettings
+    {
+        public string? Name { get; set; }
+        public string? UserPassword { get; set; }
+        public string? OwnerPassword { get; set; }
+        public int Permissions { get; set; }
+        public int EncryptionType { get; set; }
+    }
+
+    public class LicenseResponse
+    {
+        public bool success { get; set; }
+    }
+
+    public static class Config
+    {
+        // PDFNETWorker.exe はアプリの worker フォルダに置く
+        public static string workerPath = System.IO.Path.Combine(AppContext.BaseDirectory, "worker", "PDFNETWorker.exe");
+        // ライセンスファイル（作成するものはない）
+        public static string pclicense_path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PDFNET", "pclicense.txt");
+        public static string license_path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PDFNET", "license.txt");
+    }
+}
+
+namespace PDFNET.Models
+{
 }

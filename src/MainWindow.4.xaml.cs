@@ -325,6 +325,20 @@ namespace PDFNET
                 return null;
             }
         }
+        // ドロップされたファイル／フォルダのフォルダをツリーに表示する（選択はしない）
+        private async Task RefreshFolderTree(string path)
+        {
+            await usercontrol_treeview.RefreshAndReselect(path, "");
+        }
+
+        // お気に入りフォルダを選んだらツリーに表示して監視する。先頭の "Favorite Folders" は見出しでフォルダではない
+        private async Task HandleDirectorySelectionAsync(string dir)
+        {
+            if (!Directory.Exists(dir)) return;
+            await usercontrol_treeview.RefreshAndReselect(dir, "");
+            StartWatch(dir);
+        }
+
         public void StartWatch(string folderPath)
         {
             // Only one watcher is live at a time. The old one is stopped and disposed before a new

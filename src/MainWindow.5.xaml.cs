@@ -924,6 +924,30 @@ public partial class MainWindow : Window
         RUNOCR(json, viewModel.PageVM.SelectedPage.Rotation);
     }
 
+    // OCR 結果を選択ウィンドウで確認し、選んだ単位（全文・行・単語）の行を現在ページのテキスト配置に加える
+    private void RUNOCR(string json, int rotation)
+    {
+        var dlg = new ocrSelectWindow(json, viewModel.PageVM.SelectedPage, viewModel.IsLicensed, rotation) { Owner = this };
+        if (dlg.ShowDialog() != true) return;
+
+        var table = dlg.SelectedMode switch
+        {
+            ocrSelectWindow.OcrMode.Content => dlg.dataTableContent,
+            ocrSelectWindow.OcrMode.Lines => dlg.dataTableLine,
+            _ => dlg.dataTableWord
+        };
+        var placement = viewModel.dataSet1.DataTableTextPlacement;
+        foreach (DataSet1.DataTableTextPlacementRow row in table.Rows)
+        {
+            var newRow = placement.NewDataTableTextPlacementRow();
+            newRow.ItemArray = row.ItemArray;
+            newRow.Page = (short)viewModel.PageVM.CurrentPage.Value;
+            placement.AddDataTableTextPlacementRow(newRow);
+        }
+        viewModel.bEdited = true;
+        RedrawStampsForCurrentPage();
+    }
+
     public static byte[] EncodeRotatedPng(BitmapSource source, int angle)
     {
         // The double modulo keeps negatives in range, so -90 becomes 270 and 450 becomes 90.

@@ -531,6 +531,15 @@ namespace PDFNET
                 tvi.ContextMenu = ctx;
             }
         }
+        // ビジュアルツリーを上にたどって最も近い T を返す（なければ null）
+        private static T? VisualUpwardSearch<T>(DependencyObject? source) where T : DependencyObject
+        {
+            while (source != null && source is not T)
+                source = source is Visual ? VisualTreeHelper.GetParent(source) : LogicalTreeHelper.GetParent(source);
+            return source as T;
+        }
+        private static T? FindParent<T>(DependencyObject? child) where T : DependencyObject => VisualUpwardSearch<T>(child);
+
         private void TreeView_RightClick(object sender, MouseButtonEventArgs e)
         {
             DependencyObject clickedElement = e.OriginalSource as DependencyObject;
