@@ -64,7 +64,27 @@ namespace PDFNET
     [StructLayout(LayoutKind.Sequential)]
     private struct RECT
     {
+        public int left, top, right, bottom;
+    }
 
+    [StructLayout(LayoutKind.Sequential)]
+    private struct SIZEL
+    {
+        public int cx, cy;
+    }
+
+    // Win32 の ENHMETAHEADER と同じ並び（GetEnhMetaFileHeader のバッファから読む）
+    [StructLayout(LayoutKind.Sequential)]
+    private struct ENHMETAHEADER
+    {
+        public uint iType, nSize;
+        public RECT rclBounds, rclFrame;
+        public uint dSignature, nVersion, nBytes, nRecords;
+        public ushort nHandles, sReserved;
+        public uint nDescription, offDescription, nPalEntries;
+        public SIZEL szlDevice, szlMillimeters;
+        public uint cbPixelFormat, offPixelFormat, bOpenGL;
+        public SIZEL szlMicrometers;
     }
 
     // クリップボードフォーマット定数
@@ -227,6 +247,8 @@ namespace PDFNET
 
     private async void OnTreePathSelected(TreeItem item)
     {
+      // ファイル行だけ開く（フォルダ行・.pdfnet だけの行は開いている文書をそのままにする）
+      if (!item.IsFile) return;
       OnTreePathSelected(item.FullPath);
     }
     /// <summary>
