@@ -941,7 +941,7 @@ namespace PDFNET
 
             if (e.Key == Key.Enter)
             {
-                if (SelectedElement is Image || SelectedElement is TextBlock || SelectedElement is Rectangle)
+                if (SelectedElement is TextBlock) // HandleDoubleClick は TextBlock 専用
                 {
                     HandleDoubleClick(SelectedElement);
                     e.Handled = true;

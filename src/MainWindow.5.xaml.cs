@@ -928,7 +928,7 @@ public partial class MainWindow : Window
     private void RUNOCR(string json, int rotation)
     {
         var dlg = new ocrSelectWindow(json, viewModel.PageVM.SelectedPage, viewModel.IsLicensed, rotation) { Owner = this };
-        if (dlg.ShowDialog() != true) return;
+        if (dlg.ShowDialog() != true || dlg.SelectedMode == ocrSelectWindow.OcrMode.None) return;
 
         var table = dlg.SelectedMode switch
         {
@@ -941,6 +941,8 @@ public partial class MainWindow : Window
         {
             var newRow = placement.NewDataTableTextPlacementRow();
             newRow.ItemArray = row.ItemArray;
+            // OCR の ID は実行ごとに同じ番号から振られるので、既にある ID は一意にする（hidetext は残す）
+            if (placement.Any(r => r.ID == newRow.ID)) newRow.ID += "_" + Guid.NewGuid().ToString("N");
             newRow.Page = (short)viewModel.PageVM.CurrentPage.Value;
             placement.AddDataTableTextPlacementRow(newRow);
         }

@@ -224,7 +224,7 @@ namespace PDFNET
             string accum = "";
             for (int i = 0; i < parts.Length; i++)
             {
-                accum = Path.Combine(accum, parts[i]);
+                accum = i == 0 ? parts[0] + Path.DirectorySeparatorChar : Path.Combine(accum, parts[i]); // "C:" の後に区切りを入れる
 
                 var next = current.AllChildren.FirstOrDefault(c => string.Equals(c.FullPath, accum, StringComparison.OrdinalIgnoreCase));
                 if (next != null)

@@ -356,6 +356,7 @@ namespace PDFNET
                 page.PageImage = bitmap;
 
                 PageVM.PdfPages.Add(page);
+                PageVM.UpdatePageNumbers(); // PageNumber は作業PDF上の番号なので表示位置に振り直す
                 tempPDFMAXPageNumber++;
                 IsFirstDrop = false;
                 bEdited = true;

@@ -280,6 +280,10 @@ namespace PDFNET
             {
                 SelectedMode = OcrMode.Lines;
             }
+            else if (RbNone.IsChecked == true)
+            {
+                SelectedMode = OcrMode.None;
+            }
             else
             {
                 SelectedMode = OcrMode.Words;
