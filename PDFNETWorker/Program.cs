@@ -1,0 +1,330 @@
+using System.Text;
+using Newtonsoft.Json;
+using PdfSharp;
+using PdfSharp.Drawing;
+using PdfSharp.Fonts;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.IO;
+using SkiaSharp;
+using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
+using UglyToad.PdfPig.Tokens;
+using PigDocument = UglyToad.PdfPig.PdfDocument;
+
+namespace PDFNETWorker
+{
+    /// <summary>
+    /// アプリ(PDFNET)から起動される PDF 処理プログラム。args[0] がコマンド名。
+    /// stdout には getpagesizes と makeblankpage の JSON だけを出す。失敗時は stderr に 1 行。
+    /// 終了コード: 0 成功, 3 パスワードが必要・違う, 1 その他の失敗。
+    /// </summary>
+    public static class Program
+    {
+        // 作業中の文書（merge と makeblankpage が末尾に追加する）
+        static string WorkPdf => Path.Combine(Path.GetTempPath(), "edit_temp_d.pdf");
+
+        static readonly JsonSerializerSettings JsonOut = new() { StringEscapeHandling = StringEscapeHandling.EscapeNonAscii };
+
+        public static int Main(string[] args)
+        {
+            try
+            {
+                GlobalFontSettings.FontResolver ??= new FontResolver();
+                string Arg(int i) => i < args.Length ? args[i] : throw new WorkerException("引数が足りません。");
+                switch (Arg(0))
+                {
+                    case "getpagesizes": GetPageSizes(); break;
+                    case "makeblankpage": MakeBlankPage(Arg(1)); break;
+                    case "merge": Merge(Arg(1)); break;
+                    case "pdf2png": Pdf2Png(Arg(1), Arg(2)); break;
+                    case "paging": Paging(Arg(1), Arg(2), Arg(3)); break;
+                    case "stamp": Stamp.Run(Arg(1), Arg(2), Arg(3), args.Length > 4 ? args[4] : ""); break;
+                    case "imageonly": ImageOnly(Arg(1), Arg(2)); break;
+                    case "2in1": TwoInOne(Arg(1), Page(Arg(2)), Page(Arg(3)), Arg(4)); break;
+                    case "gettext": GetText(Arg(1), Page(Arg(2)), Arg(3)); break;
+                    case "gettagtext": GetTagText(Arg(1), Arg(2)); break;
+                    default: throw new WorkerException($"不明なコマンドです: {args[0]}");
+                }
+                return 0;
+            }
+            catch (PasswordException ex)
+            {
+                Console.Error.WriteLine(ex.Message);
+                return 3;
+            }
+            catch (Exception ex)
+            {
+                string msg = ex is WorkerException ? ex.Message : $"PDF の処理に失敗しました: {ex.Message}";
+                Console.Error.WriteLine(msg.Split('\n')[0].Trim());
+                return 1;
+            }
+        }
+
+        static int Page(string s) => int.TryParse(s, out int n) ? n : throw new WorkerException($"ページ番号が不正です: {s}");
+
+        // "path?password" を最初の '?' で分ける
+        static (string path, string password) SplitPassword(string arg)
+        {
+            int i = arg.IndexOf('?');
+            return i < 0 ? (arg, "") : (arg[..i], arg[(i + 1)..]);
+        }
+
+        /// <summary>PDF を開く。ファイルはメモリに読み込むので、同じパスへ上書き保存できる。</summary>
+        public static PdfDocument OpenPdf(string path, string password = "", PdfDocumentOpenMode mode = PdfDocumentOpenMode.Import)
+        {
+            if (!File.Exists(path))
+                throw new WorkerException($"ファイルがありません: {path}");
+            bool needPassword = false;
+            var doc = PdfReader.Open(new MemoryStream(File.ReadAllBytes(path)), password, mode, a => { needPassword = true; a.Abort = true; });
+            if (doc == null || needPassword)
+                throw new PasswordException();
+            return doc;
+        }
+
+        /// <summary>一時ファイルに書いてから置き換える（失敗時に中途半端な出力を残さない）。</summary>
+        public static void SaveAtomic(PdfDocument doc, string path)
+        {
+            string tmp = path + ".tmp" + Environment.ProcessId;
+            try
+            {
+                doc.Save(tmp);
+                File.Move(tmp, path, true);
+            }
+            finally
+            {
+                File.Delete(tmp);
+            }
+        }
+
+        static void WriteJson(string path, object value) =>
+            File.WriteAllText(path, JsonConvert.SerializeObject(value, JsonOut), new UTF8Encoding(false));
+
+        public static int NormalizeRotation(int r) => ((int)Math.Round(r / 90.0) * 90 % 360 + 360) % 360;
+
+        /// <summary>ページの見える範囲（CropBox、無ければ MediaBox）。回転前の向き。</summary>
+        public static PdfRectangle PageBox(PdfPage page) =>
+            page.CropBox.Width > 0 && page.CropBox.Height > 0 ? page.CropBox : page.MediaBox;
+
+        static PdfPage AddBlankPage(PdfDocument doc, double w, double h)
+        {
+            var page = doc.AddPage();
+            page.MediaBox = new PdfRectangle(new XPoint(0, 0), new XPoint(w, h));
+            return page;
+        }
+
+        // 用紙サイズ一覧（PDFsharp の PageSize と同じ表）
+        static IEnumerable<PaperInfo> Papers() =>
+            Enum.GetValues<PageSize>().Where(s => s != PageSize.Undefined).Select(s =>
+            {
+                var size = PageSizeConverter.ToSize(s);
+                return new PaperInfo { Name = s.ToString(), Width = size.Width, Height = size.Height };
+            });
+
+        static void GetPageSizes() =>
+            Console.Out.Write(JsonConvert.SerializeObject(Papers().ToList(), JsonOut));
+
+        static void MakeBlankPage(string paperName)
+        {
+            var paper = Papers().FirstOrDefault(p => p.Name.Equals(paperName, StringComparison.OrdinalIgnoreCase))
+                ?? throw new WorkerException($"用紙サイズが不明です: {paperName}");
+            var doc = File.Exists(WorkPdf) ? OpenPdf(WorkPdf, "", PdfDocumentOpenMode.Modify) : new PdfDocument();
+            AddBlankPage(doc, paper.Width, paper.Height);
+            int n = doc.PageCount;
+            SaveAtomic(doc, WorkPdf);
+            var result = new WorkerResult();
+            result.PageInfo.Add(new PageInfo { PageNumber = n, OriginalPageNumber = n, Rotation = 0, WidthPt = paper.Width, HeightPt = paper.Height });
+            Console.Out.Write(JsonConvert.SerializeObject(result, JsonOut));
+        }
+
+        static readonly string[] ImageExtensions = [".png", ".jpg", ".jpeg", ".bmp", ".gif", ".tif", ".tiff"];
+
+        /// <summary>画像を読む。PDFsharp が読めない形式（GIF など）は SkiaSharp で PNG にする。</summary>
+        public static XImage LoadImage(string path)
+        {
+            try
+            {
+                return XImage.FromFile(path);
+            }
+            catch (Exception)
+            {
+                using var bmp = SKBitmap.Decode(path) ?? throw new WorkerException($"この画像形式は読めません: {Path.GetFileName(path)}");
+                return XImage.FromStream(new MemoryStream(bmp.Encode(SKEncodedImageFormat.Png, 100).ToArray()));
+            }
+        }
+
+        /// <summary>画像の大きさ（ポイント）。ピクセル × 72 / 横 dpi。</summary>
+        public static (double w, double h) ImageSizePt(string path, XImage img)
+        {
+            // dpi 不明（PNG に pHYs なし・JFIF の単位なし）は WPF と同じく 96 dpi とする
+            var head = new byte[14];
+            using (var fs = File.OpenRead(path))
+                fs.ReadAtLeast(head, head.Length, false);
+            bool jfifWithoutUnit = head[0] == 0xFF && head[1] == 0xD8 && Encoding.ASCII.GetString(head, 6, 4) == "JFIF" && head[13] == 0;
+            double dpi = !jfifWithoutUnit && img.HorizontalResolution > 0 ? img.HorizontalResolution : 96;
+            return (img.PixelWidth * 72 / dpi, img.PixelHeight * 72 / dpi);
+        }
+
+        static void Merge(string arg)
+        {
+            var (path, password) = SplitPassword(arg);
+            if (!File.Exists(path))
+                throw new WorkerException($"ファイルがありません: {path}");
+            var doc = File.Exists(WorkPdf) ? OpenPdf(WorkPdf, "", PdfDocumentOpenMode.Modify) : new PdfDocument();
+            if (ImageExtensions.Contains(Path.GetExtension(path).ToLowerInvariant()))
+            {
+                // 画像 1 枚を 1 ページに
+                var img = LoadImage(path);
+                var (w, h) = ImageSizePt(path, img);
+                using var gfx = XGraphics.FromPdfPage(AddBlankPage(doc, w, h));
+                gfx.DrawImage(img, 0, 0, w, h);
+            }
+            else
+            {
+                var src = OpenPdf(path, password);
+                foreach (var page in src.Pages)
+                    doc.AddPage(page);
+            }
+            SaveAtomic(doc, WorkPdf);
+        }
+
+        /// <summary>指定ページを /Rotate 0・見える範囲だけにした暗号化なしの複製（回転前の向きで描画・配置するため）。</summary>
+        static (byte[] pdf, List<int> rotations) UnrotatedCopy(PdfDocument src, IEnumerable<int> pageNumbers)
+        {
+            var copy = new PdfDocument();
+            var rotations = new List<int>();
+            foreach (int n in pageNumbers)
+            {
+                var page = copy.AddPage(src.Pages[n - 1]);
+                rotations.Add(NormalizeRotation(page.Rotate));
+                page.Rotate = 0;
+                page.MediaBox = PageBox(page);
+            }
+            var ms = new MemoryStream();
+            copy.Save(ms);
+            return (ms.ToArray(), rotations);
+        }
+
+        static void Pdf2Png(string arg, string jsonPath)
+        {
+            var (path, password) = SplitPassword(arg);
+            var src = OpenPdf(path, password);
+            var (pdf, rotations) = UnrotatedCopy(src, Enumerable.Range(1, src.PageCount));
+            var list = new List<PageRawInfo>();
+            // 150 dpi、/Rotate は適用しない（アプリが Rotation で回して表示する）。PNG に dpi 情報は付かない
+            int i = 0;
+            foreach (var bitmap in PDFtoImage.Conversion.ToImages(pdf, null, new PDFtoImage.RenderOptions { Dpi = 150, WithAnnotations = true }))
+            {
+                using (bitmap)
+                {
+                    var box = PageBox(src.Pages[i]);
+                    list.Add(new PageRawInfo { Bytes = bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray(), OriginalPageNumber = i + 1, Rotation = rotations[i], WidthPt = box.Width, HeightPt = box.Height });
+                }
+                i++;
+            }
+            WriteJson(jsonPath, list);
+        }
+
+        static void Paging(string srcPath, string destPath, string jsonPath)
+        {
+            var pages = JsonConvert.DeserializeObject<List<PageInfo>>(File.ReadAllText(jsonPath)) ?? [];
+            if (pages.Count == 0)
+                throw new WorkerException("ページがありません。");
+            var src = OpenPdf(srcPath);
+            var doc = new PdfDocument();
+            // リストの順に、src の OriginalPageNumber ページを Rotation の向きで
+            foreach (var info in pages)
+            {
+                if (info.OriginalPageNumber < 1 || info.OriginalPageNumber > src.PageCount)
+                    throw new WorkerException($"ページ {info.OriginalPageNumber} がありません。");
+                doc.AddPage(src.Pages[info.OriginalPageNumber - 1]).Rotate = NormalizeRotation(info.Rotation);
+            }
+            SaveAtomic(doc, destPath);
+        }
+
+        static void ImageOnly(string jsonPath, string outPath)
+        {
+            var pages = JsonConvert.DeserializeObject<List<PageRawInfo>>(File.ReadAllText(jsonPath)) ?? [];
+            if (pages.Count == 0)
+                throw new WorkerException("ページがありません。");
+            var doc = new PdfDocument();
+            foreach (var raw in pages)
+            {
+                var page = AddBlankPage(doc, raw.WidthPt, raw.HeightPt);
+                using (var gfx = XGraphics.FromPdfPage(page))
+                    gfx.DrawImage(XImage.FromStream(new MemoryStream(raw.Bytes)), 0, 0, raw.WidthPt, raw.HeightPt);
+                page.Rotate = NormalizeRotation(raw.Rotation);
+            }
+            SaveAtomic(doc, outPath);
+        }
+
+        static void TwoInOne(string srcPath, int p1, int p2, string outPath)
+        {
+            var src = OpenPdf(srcPath);
+            if (p1 < 1 || p2 < 1 || p1 > src.PageCount || p2 > src.PageCount)
+                throw new WorkerException("指定したページがありません。");
+            var (pdf, rotations) = UnrotatedCopy(src, [p1, p2]);
+            var form = XPdfForm.FromStream(new MemoryStream(pdf));
+            // 表示される向きの大きさ
+            var sizes = new List<(double w, double h)>();
+            for (int i = 0; i < 2; i++)
+            {
+                form.PageNumber = i + 1;
+                sizes.Add(rotations[i] % 180 == 0 ? (form.PointWidth, form.PointHeight) : (form.PointHeight, form.PointWidth));
+            }
+            var doc = new PdfDocument();
+            var page = AddBlankPage(doc, sizes[0].w + sizes[1].w, Math.Max(sizes[0].h, sizes[1].h));
+            using (var gfx = XGraphics.FromPdfPage(page))
+            {
+                double x = 0;
+                for (int i = 0; i < 2; i++)
+                {
+                    form.PageNumber = i + 1;
+                    var (w, h) = sizes[i];
+                    gfx.Save();
+                    // 回転前のページを /Rotate と同じく時計回りに回して、左上を (x, 0) に合わせる
+                    gfx.TranslateTransform(x + (rotations[i] is 90 or 180 ? w : 0), rotations[i] is 180 or 270 ? h : 0);
+                    gfx.RotateTransform(rotations[i]);
+                    gfx.DrawImage(form, 0, 0, form.PointWidth, form.PointHeight);
+                    gfx.Restore();
+                    x += w;
+                }
+            }
+            SaveAtomic(doc, outPath);
+        }
+
+        static void GetText(string srcPath, int pageNumber, string outPath)
+        {
+            using var pig = PigDocument.Open(srcPath);
+            if (pageNumber < 1 || pageNumber > pig.NumberOfPages)
+                throw new WorkerException($"ページ {pageNumber} がありません。");
+            string text = ContentOrderTextExtractor.GetText(pig.GetPage(pageNumber));
+            text = text.Replace("\r\n", "\n").Replace('\r', '\n').Replace("\n", "\r\n");
+            File.WriteAllText(outPath, text, new UTF8Encoding(false));
+        }
+
+        /// <summary>stamp が FieldName 付きテキストに付けたマーク（/Span &lt;&lt;/FieldName … /ActualText …&gt;&gt; BDC）を読む。</summary>
+        static void GetTagText(string srcPath, string outPath)
+        {
+            using var pig = PigDocument.Open(srcPath);
+            var result = new List<PdfPageTextInfo>();
+            foreach (var page in pig.GetPages())
+            {
+                var info = new PdfPageTextInfo { PageNumber = page.Number };
+                var stack = new Stack<UglyToad.PdfPig.Content.MarkedContentElement>(page.GetMarkedContents().Reverse());
+                while (stack.Count > 0)
+                {
+                    var mc = stack.Pop();
+                    if (mc.Properties != null && mc.Properties.TryGet(NameToken.Create(Stamp.FieldNameKey), out IToken? token))
+                    {
+                        string? tag = token switch { HexToken h => h.Data, StringToken s => s.Data, _ => null };
+                        if (!string.IsNullOrEmpty(tag))
+                            info.Items.Add(new TagTextItem { Tag = tag, Text = mc.ActualText ?? string.Concat(mc.Letters.Select(l => l.Value)) });
+                    }
+                    foreach (var child in mc.Children.Reverse())
+                        stack.Push(child);
+                }
+                result.Add(info);
+            }
+            WriteJson(outPath, result);
+        }
+    }
+}
