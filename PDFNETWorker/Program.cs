@@ -1,4 +1,7 @@
+using System.Buffers.Binary;
+using System.Runtime.InteropServices;
 using System.Text;
+using BitMiracle.LibTiff.Classic;
 using Newtonsoft.Json;
 using PdfSharp;
 using PdfSharp.Drawing;
@@ -102,7 +105,7 @@ namespace PDFNETWorker
 
         /// <summary>ページの見える範囲（CropBox、無ければ MediaBox）。回転前の向き。</summary>
         public static PdfRectangle PageBox(PdfPage page) =>
-            page.CropBox.Width > 0 && page.CropBox.Height > 0 ? page.CropBox : page.MediaBox;
+            page.CropBoxReadOnly is { Width: > 0, Height: > 0 } crop ? crop : page.MediaBox;
 
         static PdfPage AddBlankPage(PdfDocument doc, double w, double h)
         {
@@ -135,11 +138,13 @@ namespace PDFNETWorker
             Console.Out.Write(JsonConvert.SerializeObject(result, JsonOut));
         }
 
-        static readonly string[] ImageExtensions = [".png", ".jpg", ".jpeg", ".bmp", ".gif", ".tif", ".tiff"];
+        static readonly string[] ImageExtensions = [".png", ".jpg", ".jpeg", ".bmp", ".gif", ".tif", ".tiff", ".emf", ".wmf"];
 
         /// <summary>画像を読む。PDFsharp が読めない形式（GIF など）は SkiaSharp で PNG にする。</summary>
         public static XImage LoadImage(string path)
         {
+            if (Path.GetExtension(path).ToLowerInvariant() is ".emf" or ".wmf")
+                return MetafileImage(path);
             try
             {
                 return XImage.FromFile(path);
@@ -151,16 +156,67 @@ namespace PDFNETWorker
             }
         }
 
+        /// <summary>EMF/WMF をアプリ（Imaging.LoadStampImage）と同じく GDI+ で PNG にする。GDI+ は Windows にだけある。</summary>
+        static XImage MetafileImage(string path)
+        {
+            if (!OperatingSystem.IsWindows())
+                throw new WorkerException("EMF/WMF は GDI+ の無いこの OS では読めません。");
+            using var meta = new System.Drawing.Imaging.Metafile(path);
+            using var bmp = new System.Drawing.Bitmap(meta.Width, meta.Height);
+            using (var g = System.Drawing.Graphics.FromImage(bmp))
+                g.DrawImage(meta, 0, 0, meta.Width, meta.Height);
+            var ms = new MemoryStream();
+            bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+            return XImage.FromStream(new MemoryStream(ms.ToArray()));
+        }
+
+        /// <summary>TIFF の各ページを (画像, 幅 pt, 高さ pt) にする。大きさは各ページの解像度から（無ければ 96 dpi）。</summary>
+        static List<(XImage img, double w, double h)> TiffPages(string path)
+        {
+            using var tif = Tiff.Open(path, "r") ?? throw new WorkerException($"この画像形式は読めません: {Path.GetFileName(path)}");
+            var pages = new List<(XImage img, double w, double h)>();
+            do
+            {
+                int w = tif.GetField(TiffTag.IMAGEWIDTH)[0].ToInt(), h = tif.GetField(TiffTag.IMAGELENGTH)[0].ToInt();
+                var raster = new int[w * h];
+                if (!tif.ReadRGBAImageOriented(w, h, raster, Orientation.TOPLEFT))
+                    throw new WorkerException($"この画像形式は読めません: {Path.GetFileName(path)}");
+                // raster の各 int はメモリ上 R, G, B, A の順
+                using var bmp = new SKBitmap(new SKImageInfo(w, h, SKColorType.Rgba8888, SKAlphaType.Unpremul));
+                Marshal.Copy(raster, 0, bmp.GetPixels(), raster.Length);
+                // 解像度の単位: 2 インチ（既定）, 3 センチ, 1 単位なし
+                int unit = tif.GetFieldDefaulted(TiffTag.RESOLUTIONUNIT)[0].ToInt();
+                double Dpi(TiffTag tag) => unit != 1 && tif.GetField(tag) is { } v && v[0].ToDouble() > 0 ? v[0].ToDouble() * (unit == 3 ? 2.54 : 1) : 96;
+                var img = XImage.FromStream(new MemoryStream(bmp.Encode(SKEncodedImageFormat.Png, 100).ToArray()));
+                pages.Add((img, w * 72 / Dpi(TiffTag.XRESOLUTION), h * 72 / Dpi(TiffTag.YRESOLUTION)));
+            }
+            while (tif.ReadDirectory());
+            return pages;
+        }
+
         /// <summary>画像の大きさ（ポイント）。ピクセル × 72 / 横 dpi。</summary>
         public static (double w, double h) ImageSizePt(string path, XImage img)
         {
             // dpi 不明（PNG に pHYs なし・JFIF の単位なし）は WPF と同じく 96 dpi とする
-            var head = new byte[14];
-            using (var fs = File.OpenRead(path))
-                fs.ReadAtLeast(head, head.Length, false);
+            var head = File.ReadAllBytes(path);
             bool jfifWithoutUnit = head[0] == 0xFF && head[1] == 0xD8 && Encoding.ASCII.GetString(head, 6, 4) == "JFIF" && head[13] == 0;
-            double dpi = !jfifWithoutUnit && img.HorizontalResolution > 0 ? img.HorizontalResolution : 96;
+            bool png = Encoding.ASCII.GetString(head, 1, 3) == "PNG";
+            double dpi = png ? PngDpi(head) : !jfifWithoutUnit && img.HorizontalResolution > 0 ? img.HorizontalResolution : 96;
             return (img.PixelWidth * 72 / dpi, img.PixelHeight * 72 / dpi);
+        }
+
+        // PNG の pHYs（IDAT より前）の横解像度。単位がメートルでなければ 96 dpi
+        static double PngDpi(byte[] png)
+        {
+            for (int i = 8; i + 17 <= png.Length; i += 12 + BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(i)))
+            {
+                string type = Encoding.ASCII.GetString(png, i + 4, 4);
+                if (type == "IDAT")
+                    break;
+                if (type == "pHYs" && png[i + 16] == 1)
+                    return BinaryPrimitives.ReadUInt32BigEndian(png.AsSpan(i + 8)) * 0.0254;
+            }
+            return 96;
         }
 
         static void Merge(string arg)
@@ -169,13 +225,22 @@ namespace PDFNETWorker
             if (!File.Exists(path))
                 throw new WorkerException($"ファイルがありません: {path}");
             var doc = File.Exists(WorkPdf) ? OpenPdf(WorkPdf, "", PdfDocumentOpenMode.Modify) : new PdfDocument();
-            if (ImageExtensions.Contains(Path.GetExtension(path).ToLowerInvariant()))
+            string ext = Path.GetExtension(path).ToLowerInvariant();
+            if (ImageExtensions.Contains(ext))
             {
-                // 画像 1 枚を 1 ページに
-                var img = LoadImage(path);
-                var (w, h) = ImageSizePt(path, img);
-                using var gfx = XGraphics.FromPdfPage(AddBlankPage(doc, w, h));
-                gfx.DrawImage(img, 0, 0, w, h);
+                // 画像 1 枚を 1 ページに（TIFF は各ページを 1 ページずつ）
+                List<(XImage img, double w, double h)> images = ext is ".tif" or ".tiff" ? TiffPages(path) : [];
+                if (images.Count == 0)
+                {
+                    var img = LoadImage(path);
+                    var (w, h) = ImageSizePt(path, img);
+                    images.Add((img, w, h));
+                }
+                foreach (var (img, w, h) in images)
+                {
+                    using var gfx = XGraphics.FromPdfPage(AddBlankPage(doc, w, h));
+                    gfx.DrawImage(img, 0, 0, w, h);
+                }
             }
             else
             {

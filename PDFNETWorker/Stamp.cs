@@ -123,7 +123,7 @@ namespace PDFNETWorker
                 string file = Str(r, "filename");
                 if (!images.TryGetValue(file, out var img))
                 {
-                    // 画像が無い・読めない（EMF など）スタンプは飛ばす。同じ画像は 1 回だけ埋め込む
+                    // 画像が無い・読めない（GDI+ の無い OS での EMF など）スタンプは飛ばす。同じ画像は 1 回だけ埋め込む
                     try { img = File.Exists(file) ? Program.LoadImage(file) : null; }
                     catch (Exception) { img = null; }
                     images[file] = img;

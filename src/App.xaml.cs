@@ -15,7 +15,7 @@ namespace PDFNET
             // コマンドライン引数の1つ目を起動ファイルとして渡す（Window_Loaded が読む）
             if (e.Args.Length > 0)
             {
-                window.startupFile = e.Args[0];
+                window.startupFile = System.IO.Path.GetFullPath(e.Args[0]);
             }
 
             window.Show();

@@ -1,3 +1,4 @@
+using BitMiracle.LibTiff.Classic;
 using Newtonsoft.Json;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf.IO;
@@ -50,6 +51,39 @@ public class CommandTests : WorkerFixture
         Assert.Equal((225, 112.5), PageSize(pages[3]));
         var image = Assert.Single(pages[3].GetImages());
         Assert.Equal((300, 150), (image.WidthInSamples, image.HeightInSamples));
+    }
+
+    [Fact]
+    public void Merge_MakesOnePagePerTiffPageAtTheSizeItsResolutionGives()
+    {
+        string tif = TempFile("scan.tif");
+        using (var t = Tiff.Open(tif, "w"))
+        {
+            // 1 ページ目: 赤 300×150 px・150 dpi、2 ページ目: 青 254×127 px・40 ピクセル/cm
+            foreach (var (w, h, res, unit, rgb) in new[] { (300, 150, 150, ResUnit.INCH, new byte[] { 255, 0, 0 }), (254, 127, 40, ResUnit.CENTIMETER, new byte[] { 0, 0, 255 }) })
+            {
+                t.SetField(TiffTag.IMAGEWIDTH, w);
+                t.SetField(TiffTag.IMAGELENGTH, h);
+                t.SetField(TiffTag.SAMPLESPERPIXEL, 3);
+                t.SetField(TiffTag.BITSPERSAMPLE, 8);
+                t.SetField(TiffTag.PHOTOMETRIC, Photometric.RGB);
+                t.SetField(TiffTag.PLANARCONFIG, PlanarConfig.CONTIG);
+                t.SetField(TiffTag.XRESOLUTION, (double)res);
+                t.SetField(TiffTag.YRESOLUTION, (double)res);
+                t.SetField(TiffTag.RESOLUTIONUNIT, unit);
+                var row = Enumerable.Range(0, w).SelectMany(_ => rgb).ToArray();
+                for (int y = 0; y < h; y++)
+                    t.WriteScanline(row, y);
+                t.WriteDirectory();
+            }
+        }
+
+        RunOk("merge", $"{tif}?", "False");
+
+        using (var doc = PigDocument.Open(WorkPdf))
+            Assert.Equal([(144, 72), (180, 90)], doc.GetPages().Select(p => ((int)Math.Round(p.Width), (int)Math.Round(p.Height))));
+        var pngs = Pdf2Png(WorkPdf);
+        Assert.Equal([SKColors.Red, SKColors.Blue], pngs.Select(p => { using var bmp = DecodePng(p.Bytes); return bmp.GetPixel(bmp.Width / 2, bmp.Height / 2); }));
     }
 
     [Fact]

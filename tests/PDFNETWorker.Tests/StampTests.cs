@@ -39,6 +39,8 @@ public class StampTests : WorkerFixture
         using (var doc = PigDocument.Open(output))
         {
             var page = doc.GetPage(1);
+            // 配置のあるページも、見える範囲は元のページのまま（空の CropBox を書かない）
+            Assert.Equal((400, 300), (page.Width, page.Height));
             // テキストの中心が (Left×幅, Top×高さ)（PDF 座標は下から）
             var letters = page.Letters;
             Assert.Equal("日本語", string.Concat(letters.Select(l => l.Value)));
