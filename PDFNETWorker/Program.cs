@@ -228,15 +228,14 @@ namespace PDFNETWorker
             string ext = Path.GetExtension(path).ToLowerInvariant();
             if (ImageExtensions.Contains(ext))
             {
-                // 画像 1 枚を 1 ページに（TIFF は各ページを 1 ページずつ）
-                List<(XImage img, double w, double h)> images = ext is ".tif" or ".tiff" ? TiffPages(path) : [];
-                if (images.Count == 0)
+                (XImage img, double w, double h) OneImage()
                 {
                     var img = LoadImage(path);
                     var (w, h) = ImageSizePt(path, img);
-                    images.Add((img, w, h));
+                    return (img, w, h);
                 }
-                foreach (var (img, w, h) in images)
+                // 画像 1 枚を 1 ページに（TIFF は各ページを 1 ページずつ）
+                foreach (var (img, w, h) in ext is ".tif" or ".tiff" ? TiffPages(path) : [OneImage()])
                 {
                     using var gfx = XGraphics.FromPdfPage(AddBlankPage(doc, w, h));
                     gfx.DrawImage(img, 0, 0, w, h);
