@@ -201,12 +201,13 @@ namespace PDFNETWorker
             var head = File.ReadAllBytes(path);
             bool jfifWithoutUnit = head[0] == 0xFF && head[1] == 0xD8 && Encoding.ASCII.GetString(head, 6, 4) == "JFIF" && head[13] == 0;
             bool png = Encoding.ASCII.GetString(head, 1, 3) == "PNG";
-            double dpi = png ? PngDpi(head) : !jfifWithoutUnit && img.HorizontalResolution > 0 ? img.HorizontalResolution : 96;
-            return (img.PixelWidth * 72 / dpi, img.PixelHeight * 72 / dpi);
+            // 幅は横解像度、高さは縦解像度で割る（横と縦の dpi が違う画像も縦横比を保つ）
+            var (dpiX, dpiY) = png ? PngDpi(head) : !jfifWithoutUnit && img.HorizontalResolution > 0 ? (img.HorizontalResolution, img.VerticalResolution) : (96.0, 96.0);
+            return (img.PixelWidth * 72 / dpiX, img.PixelHeight * 72 / dpiY);
         }
 
-        // PNG の pHYs（IDAT より前）の横解像度。単位がメートルでなければ 96 dpi
-        static double PngDpi(byte[] png)
+        // PNG の pHYs（IDAT より前）の横・縦解像度。単位がメートルでなければ 96 dpi
+        static (double x, double y) PngDpi(byte[] png)
         {
             for (int i = 8; i + 17 <= png.Length; i += 12 + BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(i)))
             {
@@ -214,9 +215,9 @@ namespace PDFNETWorker
                 if (type == "IDAT")
                     break;
                 if (type == "pHYs" && png[i + 16] == 1)
-                    return BinaryPrimitives.ReadUInt32BigEndian(png.AsSpan(i + 8)) * 0.0254;
+                    return (BinaryPrimitives.ReadUInt32BigEndian(png.AsSpan(i + 8)) * 0.0254, BinaryPrimitives.ReadUInt32BigEndian(png.AsSpan(i + 12)) * 0.0254);
             }
-            return 96;
+            return (96, 96);
         }
 
         static void Merge(string arg)

@@ -81,8 +81,6 @@ namespace PDFNET
 
             X = x1;
             Y = y1;
-            CenterX = X + Width / 2;
-            CenterY = Y + Height / 2;
             // At 90 or 270 degrees the text runs along the y axis, so width is measured from the y
             // values and height from the x values.
             if (angle == 90 || angle == 270)
@@ -95,6 +93,9 @@ namespace PDFNET
                 Width = Math.Abs(x2 - x1);
                 Height = Math.Abs(y4 - y1);
             }
+            // 中心は幅と高さが決まってから求める
+            CenterX = X + Width / 2;
+            CenterY = Y + Height / 2;
         }
     }
     public class LineInfo

@@ -506,10 +506,10 @@ namespace PDFNET
                             //正方形
                             var rowCount = (int)Math.Ceiling(Math.Sqrt(issueCount));
 
-                            // 72/96 converts WPF device-independent units to PDF points. Example:
-                            // 96 units become 72.
-                            double stampWidth = floatingStampText.ActualWidth * (72.0 / 96.0) + 0;
-                            double stampHeight = floatingStampText.ActualHeight * (72.0 / 96.0) + 0;
+                            // The grid step is the text's displayed size, in the same display
+                            // units as px3/py3 that the offsets are added to.
+                            double stampWidth = floatingStampText.ActualWidth;
+                            double stampHeight = floatingStampText.ActualHeight;
 
                             for (int i = 1; i <= issueCount; i++)
                             {

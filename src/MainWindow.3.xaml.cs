@@ -252,7 +252,8 @@ namespace PDFNET
         {
             if (Clipboard.ContainsImage())
             {
-                BitmapSource src = Clipboard.GetImage();
+                // 24 ビットなどの画像も 1 ピクセル 4 バイト（Bgra32）にそろえてから読む
+                BitmapSource src = new FormatConvertedBitmap(Clipboard.GetImage(), PixelFormats.Bgra32, null, 0);
                 int width = src.PixelWidth;
                 int height = src.PixelHeight;
                 int stride = width * (src.Format.BitsPerPixel / 8);
@@ -282,8 +283,8 @@ namespace PDFNET
 
                 // 新しいビットマップを再構成
                 var newBmp = new WriteableBitmap(width, height, src.DpiX, src.DpiY, PixelFormats.Bgra32, null);
-                // The pixels are written as Bgra32 with the stride taken from the source, so the
-                // byte layout has to match 4 bytes per pixel.
+                // The pixels are written as Bgra32 with the stride taken from the source, which
+                // was converted to Bgra32 above, so the layout is 4 bytes per pixel.
                 newBmp.WritePixels(new Int32Rect(0, 0, width, height), pixels, stride, 0);
 
                 using (var fileStream = new FileStream(tempStampPath, FileMode.Create))
@@ -324,6 +325,7 @@ namespace PDFNET
             IntPtr buffer = Marshal.AllocHGlobal((int)headerSize);
             GetEnhMetaFileHeader(hEmf, headerSize, buffer);
             ENHMETAHEADER header = Marshal.PtrToStructure<ENHMETAHEADER>(buffer);
+            Marshal.FreeHGlobal(buffer);
 
             // メタファイルのサイズを取得
             double widthInch = (header.rclFrame.right - header.rclFrame.left) / 100.0;
@@ -348,6 +350,8 @@ namespace PDFNET
                 // PNG ファイルとして保存
                 bitmap.Save(tempStampPath);
             }
+            // コピーしたメタファイルのハンドルを解放する
+            DeleteEnhMetaFile(hEmf);
         }
         void SelectClipBoardStamp(string path)
         {
@@ -384,7 +388,7 @@ namespace PDFNET
                         // image: pixels times 72 over the DPI gives points, which are then scaled
                         // to pixels. For example, 300 px at 150 DPI gives 144 pt.
                         width = dimg.Width * 72 / dimg.HorizontalResolution * pt2px();
-                        height = dimg.Height * 72 / dimg.HorizontalResolution * pt2px();
+                        height = dimg.Height * 72 / dimg.VerticalResolution * pt2px();
                     }
                 }
 

@@ -93,12 +93,12 @@ namespace PDFNET
                             // image for the same file name.
                             using (var bitmap = System.Drawing.Image.FromFile(row.filename))
                             {
-                                // Width and height both divide by HorizontalResolution, so a
-                                // bitmap with unequal DPI is sized by its horizontal DPI on both
-                                // axes. At 96 DPI a 200 px wide bitmap is 200*72/96 = 150 pt
+                                // Width divides by HorizontalResolution and height by
+                                // VerticalResolution, so a bitmap with unequal DPI keeps its
+                                // aspect. At 96 DPI a 200 px wide bitmap is 200*72/96 = 150 pt
                                 // before pt2px() turns it back into canvas pixels.
                                 w = bitmap.Width * 72 / bitmap.HorizontalResolution * pt2px();
-                                h = bitmap.Height * 72 / bitmap.HorizontalResolution * pt2px();
+                                h = bitmap.Height * 72 / bitmap.VerticalResolution * pt2px();
                             }
                         }
 
@@ -295,10 +295,20 @@ namespace PDFNET
                 {
                     string[] files = dlg.FileNames; // 複数選択時は配列
                     var progressWindow = showProgresswindow("読み込み中", "読み込み中です。しばらくお待ちください...", this);
-                    // The call is not awaited, so the progress window is hidden as soon as the
-                    // first await inside HandleDroppedFiles yields, not when loading ends.
-                    HandleDroppedFiles(files);
-                    hideProgresswindow(progressWindow);
+                    // The load is awaited, so the progress window stays until loading ends, and a
+                    // load error is shown instead of being lost.
+                    try
+                    {
+                        await HandleDroppedFiles(files);
+                    }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show("読み込み中にエラーが発生しました:\n" + ex.Message);
+                    }
+                    finally
+                    {
+                        hideProgresswindow(progressWindow);
+                    }
                 }
             }
         }
@@ -450,9 +460,9 @@ namespace PDFNET
                 {
                     StartWatch(Path.GetDirectoryName(resolved[0]));
 
-                    // These extension checks are case-sensitive, unlike the image check below, so
-                    // ".PDF" is neither selected in the tree nor opened as a project.
-                    if (openf.EndsWith(".pdf"))
+                    // These extension checks ignore case, like the image check below, so ".PDF"
+                    // is selected in the tree and ".PDFNET" opened as a project.
+                    if (openf.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase))
                     {
                         foreach (var file in viewModel.TreeVM.FolderTreeItems)
                         {
@@ -465,7 +475,7 @@ namespace PDFNET
 
                     }
 
-                    if (openf.EndsWith(".pdfnet") )
+                    if (openf.EndsWith(".pdfnet", StringComparison.OrdinalIgnoreCase))
                     {
                         OpenPdfNet(openf);
                     }
@@ -536,14 +546,25 @@ namespace PDFNET
 
 
         // ドロップ時
-        private void MainWindow_Drop(object sender, DragEventArgs e)
+        private async void MainWindow_Drop(object sender, DragEventArgs e)
         {
             if (e.Data.GetDataPresent(DataFormats.FileDrop))
             {
                 string[] files = (string[])e.Data.GetData(DataFormats.FileDrop);
                 var progressWindow = showProgresswindow("読み込み中", "読み込み中です。しばらくお待ちください...", this);
-                HandleDroppedFiles(files);
-                hideProgresswindow(progressWindow);
+                // 読み込みが終わるまで待ってから閉じ、失敗は表示する
+                try
+                {
+                    await HandleDroppedFiles(files);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show("読み込み中にエラーが発生しました:\n" + ex.Message);
+                }
+                finally
+                {
+                    hideProgresswindow(progressWindow);
+                }
             }
         }
 
@@ -584,9 +605,9 @@ namespace PDFNET
 
             // パン操作
             strMani = "pan";
-            // The cumulative translation is applied against the current offsets on every delta, so
-            // the scroll moves by the running total each time, not by the step.
-            var delta = e.CumulativeManipulation.Translation;
+            // Each delta event scrolls by its own step. The cumulative total only tells whether
+            // the finger has moved at all.
+            var delta = e.DeltaManipulation.Translation;
             var totalTranslation = e.CumulativeManipulation.Translation;
 
 
@@ -770,10 +791,10 @@ namespace PDFNET
             stackpanel_printers.Children.Clear();
 
             // ローカルプリントサーバーを使用する場合
-            PrintServer printServer = new LocalPrintServer();
+            using PrintServer printServer = new LocalPrintServer();
 
             // プリントサーバーからプリンターキューを取得
-            var printerQueues = printServer.GetPrintQueues(new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections });
+            using var printerQueues = printServer.GetPrintQueues(new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections });
             var names = printerQueues.Select(q => q.Name).ToList();
 
             Button buttonpreview = new Button

@@ -400,6 +400,7 @@ public partial class MainWindow : Window
         viewModel.savePagesToPDF(workfile);
 
         string txt = "";
+        bool hasText = false; // 見出し以外の文字が取れたか
         using (var doc = PdfiumViewer.PdfDocument.Load(workfile))
         {
             int pageCount = doc.PageCount;
@@ -408,27 +409,32 @@ public partial class MainWindow : Window
             {
                 // Pages are labelled 1-based. Each page's text follows its header directly.
                 txt += $"--- Page {i + 1} ---\r\n";
-                txt += doc.GetPdfText(i);
+                string pageText = doc.GetPdfText(i);
+                hasText |= !string.IsNullOrWhiteSpace(pageText);
+                txt += pageText;
             }
         }
 
-        // The fallback runs only if every page is empty. The headers alone make txt non-empty, so
-        // in practice it runs only for a zero-page document.
-        if (string.IsNullOrEmpty(txt))
+        // The fallback runs only if every page is empty; the headers alone do not count as text.
+        if (!hasText)
         {
+            txt = "";
             string outputPath = Path.Combine(Path.GetTempPath(), "chars.txt");
             for (int i = 0; i < viewModel.PageVM.PdfPages.Count; i++)
             {
-                if (await viewModel.RunGetText(workfile, i, outputPath))
+                // gettext のページ番号は 1 から
+                if (await viewModel.RunGetText(workfile, i + 1, outputPath))
                 {
                     txt += $"--- Page {i + 1} ---\r\n";
-                    txt += File.ReadAllText(outputPath);
+                    string pageText = File.ReadAllText(outputPath);
+                    hasText |= !string.IsNullOrWhiteSpace(pageText);
+                    txt += pageText;
                     File.Delete(outputPath);
                 }
             }
         }
 
-        if (!string.IsNullOrEmpty(txt))
+        if (hasText)
         {
 
             Window window = new System.Windows.Window
@@ -588,8 +594,11 @@ public partial class MainWindow : Window
             }
         }
 
-        catch (Exception)
+        catch (Exception ex)
         {
+            // 文書を開いていない（作業中の PDF が無い）ときは何も出さない
+            if (File.Exists(viewModel.tempPdfPath_d))
+                MessageBox.Show("検索に失敗しました:\n" + ex.Message);
         }
 
     }
@@ -662,8 +671,11 @@ public partial class MainWindow : Window
             // Progress is created on the UI thread, so these callbacks run there and can touch
             // AllHits and the combo box. Search results from the background thread reach the UI
             // only through this path.
+            var token = _cts.Token;
             var progress = new Progress<SearchHit>(hit =>
             {
+                // 次の検索が始まった後に届いた古い検索の結果は捨てる
+                if (token.IsCancellationRequested) return;
                 AllHits.Add(hit);
                 combobox_searchresult.Items.Add(hit);
             });
@@ -839,7 +851,7 @@ public partial class MainWindow : Window
 
                 // Popup自体の位置を「拡大分」だけ左にずらす
                 // (コントロールの端っこに合わせた上で、拡大分を補正)
-                popup.HorizontalOffset = combobox_searchresult.ActualWidth - 115;
+                popup.HorizontalOffset = combobox_searchresult.ActualWidth - targetWidth;
             }
         }
     }
@@ -870,9 +882,8 @@ public partial class MainWindow : Window
             }
         }
 
-        // Pattern matching covers both a null PageImage and a non-bitmap image. It does not cover
-        // a null SelectedPage.
-        if (viewModel.PageVM.SelectedPage.PageImage is not BitmapSource source)
+        // Pattern matching covers a null SelectedPage, a null PageImage and a non-bitmap image.
+        if (viewModel.PageVM.SelectedPage?.PageImage is not BitmapSource source)
         {
             MessageBox.Show("ページが選択されていないか、画像が取得できません");
             return;
@@ -887,9 +898,9 @@ public partial class MainWindow : Window
         // PCのマシン名を取得
         string machineName = Environment.MachineName;
 
-        var client = new HttpClient();
+        using var client = new HttpClient();
 
-        var form = new MultipartFormDataContent();
+        using var form = new MultipartFormDataContent();
 
         form.Add(new StringContent(id), "id");
 
@@ -897,10 +908,21 @@ public partial class MainWindow : Window
 
         form.Add(new ByteArrayContent(imageBytes), "file", "page" + (viewModel.PageVM.SelectedPage.PageNumber).ToString() + ".png");
 
-        var response = await client.PostAsync(
-        "https://ocr-service.example/ocr.php", form);
+        string json;
+        try
+        {
+            var response = await client.PostAsync(
+            "https://ocr-service.example/ocr.php", form);
 
-        var json = await response.Content.ReadAsStringAsync();
+            json = await response.Content.ReadAsStringAsync();
+        }
+        catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException)
+        {
+            // サーバーに届かない・ネットワークが無い・時間切れ
+            MessageBox.Show("OCR サーバーに接続できませんでした。\n\n" + ex.Message,
+                    "OCR エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
 
         // Failure is detected by a raw substring match, so whitespace such as "success": false
         // would not be caught.

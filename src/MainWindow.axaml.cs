@@ -731,17 +731,18 @@ namespace PDFNET
             };
 
             string json;
-            // Output is read to the end before WaitForExit so a full pipe buffer cannot deadlock
-            // the worker.
+            // Both pipes are read to the end before WaitForExit, standard error in parallel, so
+            // neither full pipe buffer can deadlock the worker.
             using (var proc = Process.Start(psi)!)
             {
+                var stderr = proc.StandardError.ReadToEndAsync();
                 // 標準出力を読み込む
                 json = proc.StandardOutput.ReadToEnd();
                 proc.WaitForExit();
                 if (proc.ExitCode != 0)
                 {
                     // エラーメッセージも取って表示
-                    string err = proc.StandardError.ReadToEnd();
+                    string err = stderr.Result;
                     MessageBox.Show("PDFNETWorker failed: " + err);
                     return null;
                 }

@@ -247,7 +247,7 @@ namespace PDFNET
 
     private async void OnTreePathSelected(TreeItem item)
     {
-      // ファイル行だけ開く（フォルダ行・.pdfnet だけの行は開いている文書をそのままにする）
+      // ファイル行だけ開く（フォルダ行は開いている文書をそのままにする。.pdfnet だけの行はその .pdfnet を開く）
       if (!item.IsFile) return;
       OnTreePathSelected(item.FullPath);
     }
@@ -267,9 +267,18 @@ namespace PDFNET
 
       viewModel.NewDocument();
 
-      await viewModel.HandlePathSelected(path);
-
-      hideProgresswindow(progressWindow);
+      try
+      {
+        await viewModel.HandlePathSelected(path);
+      }
+      catch (Exception ex)
+      {
+        MessageBox.Show("読み込み中にエラーが発生しました:\n" + ex.Message);
+      }
+      finally
+      {
+        hideProgresswindow(progressWindow);
+      }
       Keyboard.Focus(usercontrol_treeview.TreeViewControl);
 
     }
@@ -445,15 +454,16 @@ namespace PDFNET
       // Ctrlキーが押されている場合は追加
       if (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl))
       {
-        if (!this.selectedElements.Contains(fe))
-          this.selectedElements.Add(fe);
-
-        this.SelectedElement = fe;
-
+        // AddToSelection はリストに無い要素にだけ枠を付けるので、リストに加える前に呼ぶ
         if (fe is FrameworkElement _fe)
         {
           this.AddToSelection(_fe);
         }
+
+        if (!this.selectedElements.Contains(fe))
+          this.selectedElements.Add(fe);
+
+        this.SelectedElement = fe;
       }
       else
       {

@@ -14,15 +14,15 @@ namespace PDFNET
     public class OcrService
     {
         /// <summary>
-        /// Angle classes used by the polygon helpers; GetOrientationFromPolygon never returns
-        /// RotatedRight, since angles outside -135..135 map to UpsideDown.
+        /// Angle classes used by the polygon helpers; GetOrientationFromPolygon returns
+        /// RotatedRight for an edge pointing down the image and UpsideDown outside -135..135.
         /// </summary>
         public enum TextOrientation
         {
             Upright,       // 0度（横書き）
             UpsideDown,    // 180度（上下反転）
-            RotatedLeft,   // 左90度（縦書き：上→下）
-            RotatedRight   // 右90度（縦書き：下→上）
+            RotatedLeft,   // 左90度（縦書き：下→上）
+            RotatedRight   // 右90度（縦書き：上→下）
         }
 
         public static class OcrGeometryUtil
@@ -46,11 +46,11 @@ namespace PDFNET
                 double angle = NormalizeAngle180(Math.Atan2(p1.Item2 - p0.Item2, dx) * 180d / Math.PI);
 
                 // A result of 90 (edge pointing down the image) falls into the second band and
-                // returns UpsideDown, not a vertical class.
+                // returns RotatedRight, the vertical class turned clockwise.
                 if (angle > -45 && angle <= 45)
                     return TextOrientation.Upright;  // 横書き
                 else if (angle > 45 && angle <= 135)
-                    return TextOrientation.UpsideDown;  // 上下逆      
+                    return TextOrientation.RotatedRight;  // 縦書き右90°
                 else if (angle <= -45 && angle > -135)
                     return TextOrientation.RotatedLeft;  // 縦書き左90°
                 else

@@ -229,7 +229,7 @@ namespace PDFNET
                 bEdited = true;
                 // 回転角度を+90度（度単位）
                 selectedPage.Rotation = (selectedPage.Rotation + 90) % 360;
-                OnPropertyChanged(nameof(_selectedPage));
+                OnPropertyChanged(nameof(SelectedPage));
             }
         }
 
@@ -318,8 +318,10 @@ namespace PDFNET
                 };
 
                 using var proc = Process.Start(psi);
-                proc.WaitForExit();
+                // 標準エラーも並行して読み、どちらのパイプが満杯になっても Worker が止まらないようにする
+                var stderrTask = proc.StandardError.ReadToEndAsync();
                 string stdout = proc.StandardOutput.ReadToEnd();
+                proc.WaitForExit();
 
                 // Exit code 0 means the worker wrote the page list as JSON to tempJsonPath.
                 if (proc.ExitCode == 0)
@@ -352,7 +354,7 @@ namespace PDFNET
                 }
                 else
                 {
-                    string stderr = proc.StandardError.ReadToEnd();
+                    string stderr = stderrTask.Result;
                     MessageBox.Show("PDFNETWorker failed:\n" + stderr);
                 }
             }
@@ -381,8 +383,10 @@ namespace PDFNET
                 WindowStyle = ProcessWindowStyle.Hidden
             });
 
+            // 標準エラーは並行して読む（順に読むと、先に満杯になった標準エラーで Worker が止まる）
+            var stderrTask = proc.StandardError.ReadToEndAsync();
             string stdout = proc.StandardOutput.ReadToEnd();
-            string stderr = proc.StandardError.ReadToEnd();
+            string stderr = stderrTask.Result;
             proc.WaitForExit();
 
             if (proc.ExitCode != 0)

@@ -43,16 +43,22 @@ namespace PDFNET
                 OnPropertyChanged(nameof(SelectedOption));
 
                 // Only with a stamp selected does picking an option overwrite the row size. 2.5
-                // units per mm is used throughout, so 10.5mm becomes 26 after truncation to short.
+                // units per mm is used throughout, so 10.5mm becomes 26 and 13.5mm 34 after
+                // rounding to short.
                 if (SelectedStamp?.Row != null && value != null)
                 {
-                    StampHeight = (short)(value.Height * 2.5);
-                    StampWidth = (short)(value.Width * 2.5);
+                    // 高さと幅の両方を書き終えるまで整合チェックを止める（高さだけ変えた時点で古い幅と比べない）
+                    _applyingOption = true;
+                    StampHeight = (short)Math.Round(value.Height * 2.5);
+                    StampWidth = (short)Math.Round(value.Width * 2.5);
+                    _applyingOption = false;
                     OnPropertyChanged(nameof(StampHeight));
                     OnPropertyChanged(nameof(StampWidth));
                 }
             }
         }
+
+        private bool _applyingOption;
 
         private double _height;
         public double Height
@@ -139,15 +145,15 @@ namespace PDFNET
         /// </summary>
         private void CheckSealOptionConsistency()
         {
-            // Tolerance 0.1mm. Truncating to short can leave a gap: 10.5mm gives 26, which reads
-            // back as 10.4mm and still passes.
-            if (SelectedOption == null) return;
+            // Tolerance under 0.25mm. One unit is 0.4mm, so a size rounded to short (at most 0.2mm
+            // off, e.g. 5mm gives 12, read back as 4.8mm) passes and the next unit does not.
+            if (SelectedOption == null || _applyingOption) return;
             double heightMm = StampHeight / 2.5;
             double widthMm = StampWidth / 2.5;
 
             bool ok =
-                Math.Abs(SelectedOption.Height - heightMm) < 0.1 &&
-                Math.Abs(SelectedOption.Width - widthMm) < 0.1;
+                Math.Abs(SelectedOption.Height - heightMm) < 0.25 &&
+                Math.Abs(SelectedOption.Width - widthMm) < 0.25;
 
             if (!ok)
             {
@@ -203,7 +209,7 @@ namespace PDFNET
                     // 🔽 ここがポイント：選択中スタンプから SealOption を復元する
                     if (value?.Row != null)
                     {
-                        // Picks the first seal whose size matches within 0.1mm, or null if none
+                        // Picks the first seal whose size matches within 0.25mm, or null if none
                         // match. Assigning SelectedOption then rewrites the row size to that
                         // seal's exact value.
                         double heightMm = value.Row.height / 2.5;
@@ -211,8 +217,8 @@ namespace PDFNET
 
                         // 同じサイズのSealOptionを検索（誤差を許容）
                         var match = SealOptions.FirstOrDefault(opt =>
-                            Math.Abs(opt.Height - heightMm) < 0.1 &&
-                            Math.Abs(opt.Width - widthMm) < 0.1);
+                            Math.Abs(opt.Height - heightMm) < 0.25 &&
+                            Math.Abs(opt.Width - widthMm) < 0.25);
 
                         // 見つかったらComboBoxを選択状態に
                         SelectedOption = match;

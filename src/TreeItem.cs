@@ -56,16 +56,18 @@ namespace PDFNET
             foreach (var child in AllChildren)
             {
                 // Folders are always shown and filtered recursively, even when nothing inside
-                // matches.
-                if (child.IsFolder == true)
+                // matches. A folder inside an archive is not a real directory, so having children
+                // also counts.
+                if (child.IsFolder == true || child.AllChildren.Count > 0)
                 {
                     VisibleChildren.Add(child);
                     child.ApplyFilter(keyword);
                 }
                 else
                 {
-                    // A null Name on a non-folder child throws here when a keyword is set.
-                    if (string.IsNullOrEmpty(keyword) ||
+                    // A null Name on a non-folder child throws here when a keyword is set. The
+                    // loading placeholder is always kept, so an unloaded folder keeps its arrow.
+                    if (child.IsDummy || string.IsNullOrEmpty(keyword) ||
                         child.Name.Contains(keyword, StringComparison.OrdinalIgnoreCase))
                     {
                         VisibleChildren.Add(child);

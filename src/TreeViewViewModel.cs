@@ -176,13 +176,13 @@ namespace PDFNET
                 {
                     string key = Path.GetFileNameWithoutExtension(f);
                     // A companion with no matching PDF gets its own row whose FullPath is the
-                    // folder, not the file.
+                    // companion file itself, so the row counts as a file, not a folder.
                     if (!fileGroups.ContainsKey(key))
                     {
                         fileGroups[key] = new TreeItem
                         {
                             Name = key,
-                            FullPath = node.FullPath,
+                            FullPath = f,
                             HasPdfNet = true,
                             PdfNetPath = f,
                             IsLoaded = true
@@ -218,14 +218,14 @@ namespace PDFNET
                     };
 
                     // ダミーを入れておくとTreeView展開ボタンが表示される
-                    child.AllChildren.Add(new TreeItem { Name = "Loading..." });
+                    child.AllChildren.Add(new TreeItem { Name = "Loading...", IsDummy = true });
 
                     // 展開時に改めて読み込む処理
                     child.OnExpanded += (s, e) =>
                     {
-                        // The keyword is captured at load time, so a later FilterText change does
-                        // not reach this lazy load.
-                        LoadChildrenLazy(child, keyword);
+                        // The filter in force when the folder is expanded is used, not the
+                        // keyword of the first load.
+                        LoadChildrenLazy(child, FilterText ?? "");
                     };
 
                     node.AllChildren.Add(child);
@@ -278,7 +278,7 @@ namespace PDFNET
                         fileGroups[key] = new TreeItem
                         {
                             Name = key,
-                            FullPath = node.FullPath,
+                            FullPath = f,
                             HasPdfNet = true,
                             PdfNetPath = f,
                             IsLoaded = true
@@ -308,12 +308,12 @@ namespace PDFNET
                         FullPath = d,
                         IsLoaded = false
                     };
-                    child.AllChildren.Add(new TreeItem { Name = "Loading..." });
+                    child.AllChildren.Add(new TreeItem { Name = "Loading...", IsDummy = true });
 
                     // 孫も展開時にロード
                     child.OnExpanded += (s, e) =>
                     {
-                        LoadChildrenLazy(child, keyword);
+                        LoadChildrenLazy(child, FilterText ?? "");
                     };
 
                     node.AllChildren.Add(child);

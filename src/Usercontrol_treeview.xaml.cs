@@ -465,9 +465,10 @@ namespace PDFNET
                 string destPath = Path.Combine(destFolder, fileName);
                 // 移動先のパスを決定（同名ファイルがあれば連番追加）
                 string pdfnetFile = Path.ChangeExtension(sourceFile, ".pdfnet");
-                string destPdfNetPath = Path.Combine(destFolder, Path.GetFileName(pdfnetFile));
                 // 同名ファイルがある場合は連番を付ける
                 destPath = GetUniqueFilePath(destPath);
+                // PDF© は連番を付けた PDF と同じ名前にする
+                string destPdfNetPath = Path.ChangeExtension(destPath, ".pdfnet");
 
                 // ファイルを移動（上書きしない）
                 File.Move(sourceFile, destPath);
@@ -477,8 +478,9 @@ namespace PDFNET
                     File.Move(pdfnetFile, destPdfNetPath);
                 }
             }
-            catch (Exception )
+            catch (Exception ex)
             {
+                MessageBox.Show("ファイルを移動できませんでした:\n" + ex.Message);
             }
         }
         /// <summary>
@@ -584,7 +586,7 @@ namespace PDFNET
         {
             if (base.DataContext is TreeViewViewModel vm && vm.RootItem != null)
             {
-                vm.RootItem.ApplyFilter(this.FilterTextBox.Text);
+                vm.FilterText = this.FilterTextBox.Text; // RootItem に適用し、後で展開するフォルダにも使う
             }
         }
         private void SortButton_Click(object sender, RoutedEventArgs e)

@@ -547,7 +547,7 @@ namespace PDFNET
             {
                 if (file == "") continue;
 
-                if (file.EndsWith(".pdfnet"))
+                if (file.EndsWith(".pdfnet", StringComparison.OrdinalIgnoreCase))
                 {
                     string zipPath = file;
                     string entryName = "editing.pdf";
@@ -685,6 +685,9 @@ namespace PDFNET
                     CreateNoWindow = true,
                     WindowStyle = ProcessWindowStyle.Hidden
                 });
+                // 両方のパイプを並行して読み、満杯になって Worker が止まらないようにする
+                _ = proc.StandardOutput.ReadToEndAsync();
+                var stderr = proc.StandardError.ReadToEndAsync();
                 proc.WaitForExit();
 
                 if (proc.ExitCode == 3 && password == "")
@@ -706,7 +709,7 @@ namespace PDFNET
                 }
                 else
                 {
-                    string err = proc.StandardError.ReadToEnd();
+                    string err = stderr.Result;
                     MessageBox.Show("Merge failed:\n" + err);
                     return false;
                 }
@@ -982,7 +985,8 @@ namespace PDFNET
                 CreateNoWindow = true,
             };
 
-            var proc = Process.Start(psi);
+            using var proc = Process.Start(psi);
+            var stderr = proc.StandardError.ReadToEndAsync(); // 満杯で止まらないよう並行して読む
             proc.WaitForExit();
 
             if (File.Exists(outputpath))
@@ -1001,7 +1005,7 @@ namespace PDFNET
             loadingWindow.Close();
             if (proc.ExitCode != 0)
             {
-                string err = proc.StandardError.ReadToEnd();
+                string err = stderr.Result;
                 MessageBox.Show("PDFNETWorker failed: " + err);
                 return false;
             }
@@ -1020,12 +1024,13 @@ namespace PDFNET
                 CreateNoWindow = true,
             };
 
-            var proc = Process.Start(psi);
+            using var proc = Process.Start(psi);
+            var stderr = proc.StandardError.ReadToEndAsync(); // 満杯で止まらないよう並行して読む
             proc.WaitForExit();
 
             if (proc.ExitCode != 0)
             {
-                string err = proc.StandardError.ReadToEnd();
+                string err = stderr.Result;
                 MessageBox.Show("PDFNETWorker failed: " + err);
                 return false;
             }
@@ -1044,12 +1049,13 @@ namespace PDFNET
                 CreateNoWindow = true,
             };
 
-            var proc = Process.Start(psi);
+            using var proc = Process.Start(psi);
+            var stderr = proc.StandardError.ReadToEndAsync(); // 満杯で止まらないよう並行して読む
             proc.WaitForExit();
 
             if (proc.ExitCode != 0)
             {
-                string err = proc.StandardError.ReadToEnd();
+                string err = stderr.Result;
                 MessageBox.Show("PDFNETWorker failed: " + err);
                 return false;
             }
@@ -1066,11 +1072,12 @@ namespace PDFNET
                 UseShellExecute = false,
                 RedirectStandardError = true
             };
-            var p = Process.Start(psi);
+            using var p = Process.Start(psi);
+            var stderr = p.StandardError.ReadToEndAsync(); // 満杯で止まらないよう並行して読む
             p.WaitForExit();
             if (p.ExitCode != 0)
             {
-                var err = p.StandardError.ReadToEnd();
+                var err = stderr.Result;
                 MessageBox.Show("PDFNETWorker failed: " + err);
                 return false;
             }
@@ -1180,12 +1187,15 @@ namespace PDFNET
                     CreateNoWindow = true,
                     WindowStyle = ProcessWindowStyle.Hidden
                 });
+                // 両方のパイプを並行して読み、満杯になって Worker が止まらないようにする
+                _ = proc.StandardOutput.ReadToEndAsync();
+                var stderr = proc.StandardError.ReadToEndAsync();
                 proc.WaitForExit();
                 if (proc.ExitCode == 0)
                     return true;
                 else
                 {
-                    string err = proc.StandardError.ReadToEnd();
+                    string err = stderr.Result;
                     MessageBox.Show("PDFNETWorker failed:\n" + err);
                     return false;
                 }
@@ -1223,6 +1233,7 @@ namespace PDFNET
                     CreateNoWindow = true,
                     WindowStyle = ProcessWindowStyle.Hidden
                 });
+                var stderr = proc.StandardError.ReadToEndAsync(); // 満杯で止まらないよう並行して読む
                 // タイムアウト 30 秒 (30,000 ms) を設定して待つ
                 try
                 {
@@ -1237,7 +1248,7 @@ namespace PDFNET
                         return true;
                     else
                     {
-                        string err = proc.StandardError.ReadToEnd();
+                        string err = stderr.Result;
                         MessageBox.Show("PDFNETWorker failed:\n" + err);
                         return false;
                     }
