@@ -40,7 +40,7 @@ namespace PDFNET
         {
             if (string.IsNullOrEmpty(labeltext)) labeltext = Path.GetFileName(path);
             // Menu items are matched by the path in Tag, so each file appears only once.
-            var menuItem = ((ContextMenu)this.btnStamp.ContextMenu).Items
+            var menuItem = this.btnStamp.ContextMenu.Items
                 .OfType<MenuItem>()
                 .FirstOrDefault(x => x.Tag as string == path);
 
@@ -51,7 +51,7 @@ namespace PDFNET
             else
             {
                 var newItem = makeStampMenuItem(path, labeltext);
-                ((ContextMenu)this.btnStamp.ContextMenu).Items.Add(newItem);
+                this.btnStamp.ContextMenu.Items.Add(newItem);
             }
         }
 
@@ -189,7 +189,6 @@ namespace PDFNET
                         byte B = pixels[i];
                         byte G = pixels[i + 1];
                         byte R = pixels[i + 2];
-                        byte A = pixels[i + 3];
 
                         if (R == 255 && G == 255 && B == 255)
                         {
@@ -216,7 +215,7 @@ namespace PDFNET
 
         private void btnStamp_ContextMenuOpening(object sender, ContextMenuEventArgs e)
         {
-            ((FrameworkElement)this.btnStamp).ContextMenu = new System.Windows.Controls.ContextMenu();
+            this.btnStamp.ContextMenu = new System.Windows.Controls.ContextMenu();
             mainViewModel mv = this.DataContext as mainViewModel;
 
             if (mv != null)
@@ -232,14 +231,14 @@ namespace PDFNET
                 mi.Click += (s, arg) =>
                 {
                     saveClipBoard2temp();
-                    ((FrameworkElement)this.btnStamp).ContextMenu = null; // Contextmenu 消す
+                    this.btnStamp.ContextMenu = null; // Contextmenu 消す
                     // 必要な再描画メソッドを呼び出してスタンプを再描画
                     RedrawStampsForCurrentPage();
                     //最後にボタンを押して開く
                     btnStamp_Click(btnStamp, new RoutedEventArgs());
                 };
-                ((ContextMenu)this.btnStamp.ContextMenu).Items.Add(mi);
-                ((ContextMenu)this.btnStamp.ContextMenu).Items.Add(new Separator()); // 区切り線
+                this.btnStamp.ContextMenu.Items.Add(mi);
+                this.btnStamp.ContextMenu.Items.Add(new Separator()); // 区切り線
                 // The temp stamp always comes first, directly after the separator.
                 AddOrUpdateStampMenuItem(tempStampPath, "一時スタンプ");
 
@@ -330,14 +329,14 @@ namespace PDFNET
                     // 一つずつ移動
                     foreach (var sel in ordered)
                     {
-                        var from = sel.PageNumber - 1; // 1-inde
-                        var toIndex = sel.PageNumber;
+                        var destPage = sel.PageNumber - 1; // 1-indexed
+                        var pageNumber = sel.PageNumber;
                         var change_from = sel.PageNumber;
                         // Stamp placements are renumbered before the page itself moves, so they
                         // follow their page.
-                        mv.DataTableStampPlacementRefresh(change_from, from);
+                        mv.DataTableStampPlacementRefresh(change_from, destPage);
 
-                        var index = toIndex - 1; // 0-indexed
+                        var index = pageNumber - 1; // 0-indexed
                         mv.PageVM.MovePageUp(index);
                     }
                 }
@@ -361,12 +360,12 @@ namespace PDFNET
                     // Moving from the highest page down keeps a page from being swapped twice.
                     foreach (var sel in ordered)
                     {
-                        var from = sel.PageNumber + 1;
-                        var toIndex = sel.PageNumber;
+                        var destPage = sel.PageNumber + 1;
+                        var pageNumber = sel.PageNumber;
                         var change_from = sel.PageNumber;
-                        mv.DataTableStampPlacementRefresh(change_from, from);
+                        mv.DataTableStampPlacementRefresh(change_from, destPage);
 
-                        var index = toIndex - 1; // 0-indexed に変換
+                        var index = pageNumber - 1; // 0-indexed に変換
                         mv.PageVM.MovePageDown(index);
                     }
                 }
@@ -458,14 +457,14 @@ namespace PDFNET
                 // Converts the click from overlay coordinates to coordinates relative to the
                 // image's top-left corner, assuming the image is centred in canvasGrid. Example:
                 // grid 1000 wide and image 600 wide puts the image's left edge at 200, so a click
-                // at x=500 gives px3=300 and fx=0.5.
+                // at x=500 gives imageX=300 and fx=0.5.
                 Point delta = clickPos - (center - imgCenter);
-                var px3 = delta.X;
-                var py3 = delta.Y;
+                var imageX = delta.X;
+                var imageY = delta.Y;
                 // Positions are stored as fractions of the displayed image size, so they stay
                 // valid at any zoom.
-                var fx = px3 / this.imagePage.ActualWidth;
-                var fy = py3 / this.imagePage.ActualHeight;
+                var fx = imageX / this.imagePage.ActualWidth;
+                var fy = imageY / this.imagePage.ActualHeight;
                 // The stored rotation is the negative of the page rotation, so the placed item is
                 // counter-rotated against the rotated page view.
                 var RotateDegree = -mv.PageVM.SelectedPage.Rotation;
@@ -504,32 +503,31 @@ namespace PDFNET
                         {
                             var issueCount = mv.WordVM.IssueCount;
                             //正方形
-                            var rowCount = (int)Math.Ceiling(Math.Sqrt(issueCount));
+                            var columnCount = (int)Math.Ceiling(Math.Sqrt(issueCount));
 
                             // The grid step is the text's displayed size, in the same display
-                            // units as px3/py3 that the offsets are added to.
+                            // units as imageX/imageY that the offsets are added to.
                             double stampWidth = floatingStampText.ActualWidth;
                             double stampHeight = floatingStampText.ActualHeight;
 
                             for (int i = 1; i <= issueCount; i++)
                             {
-                                int col = (i - 1) % rowCount;      // 0,1,2,...
-                                int row = (i - 1) / rowCount;      // 0,1,2,...
+                                int col = (i - 1) % columnCount;      // 0,1,2,...
+                                int row = (i - 1) / columnCount;      // 0,1,2,...
 
                                 double offsetX = col * stampWidth;
                                 double offsetY = row * stampHeight;
                                 //ここから個別処理
-                                var x2 = px3 + offsetX;
-                                var y2 = py3 + offsetY;
-                                fx = x2 / this.imagePage.ActualWidth;
-                                fy = y2 / this.imagePage.ActualHeight;
+                                var cellX = imageX + offsetX;
+                                var cellY = imageY + offsetY;
+                                fx = cellX / this.imagePage.ActualWidth;
+                                fy = cellY / this.imagePage.ActualHeight;
 
 
                                 string textID = System.Guid.NewGuid().ToString(); // 文字列を一意な識別子として使用
                                 var text = mv.WordVM.TextContent;
                                 var size = mv.WordVM.SelectedFontSize;
-                                var font = "";
-                                font = mv.WordVM.SelectedPdfFont;
+                                var font = mv.WordVM.SelectedPdfFont;
                                 var _color = System.Drawing.Color.FromArgb(
                                     mv.WordVM.SelectedColor.Brush.Color.A, //Alpha
                                     mv.WordVM.SelectedColor.Brush.Color.R, //Red
@@ -547,15 +545,15 @@ namespace PDFNET
                                 if (mv.WordVM.IsUnderline) flags += 4; // 下線,　ビットで4
 
                                 zindex++;
-                                // The canvas element is placed at x2/y2 shifted back into overlay
+                                // The canvas element is placed at cellX/cellY shifted back into overlay
                                 // coordinates, which is the inverse of the conversion at the start
                                 // of this handler.
                                 setTextblockToCanvasOL(
                                     CloneTextBlock((TextBlock)this.floatingStampText),
                                     this.floatingStampText.ActualWidth,
                                     this.floatingStampText.ActualHeight,
-                                    x2 + center.X - imgCenter.X,
-                                    y2 + center.Y - imgCenter.Y,
+                                    cellX + center.X - imgCenter.X,
+                                    cellY + center.Y - imgCenter.Y,
                                     textID, RotateDegree, zindex);
                                 
                                 
@@ -737,7 +735,7 @@ namespace PDFNET
             int selectedThickness = int.Parse(combobox_strokethickness.Text);
             var color = this.combobox_colorlist.SelectedItem as SolidColorBrush;
             // The opacity index maps in steps of 0.25. Example: index 4 gives 1.0.
-            int opacity = this.combobox_opacity.SelectedIndex;
+            int opacityIndex = this.combobox_opacity.SelectedIndex;
             this.tempRect = new System.Windows.Shapes.Rectangle
             {
                 Height = 1,
@@ -746,11 +744,11 @@ namespace PDFNET
                 StrokeThickness = selectedThickness,
                 Fill = color, // 背景色を設定
                 Focusable = true,
-                Opacity = opacity * 0.25,
+                Opacity = opacityIndex * 0.25,
             };
             // Index 0 means outline only: a transparent fill at full opacity, so the stroke stays
             // visible.
-            if (opacity == 0)
+            if (opacityIndex == 0)
             {
                 this.tempRect.Fill = Brushes.Transparent;
                 this.tempRect.Opacity = 1;

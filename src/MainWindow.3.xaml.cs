@@ -47,7 +47,7 @@ namespace PDFNET
             // The rotation centre uses the size set above, so Width and Height must be assigned
             // before this. The TranslateTransform is kept last for dragging to use.
             var transformGroup = new TransformGroup();
-            var rotateTransform = new RotateTransform((double)Rotation);
+            var rotateTransform = new RotateTransform(Rotation);
             rotateTransform.CenterX = img.Width / 2;
             rotateTransform.CenterY = img.Height / 2;
             transformGroup.Children.Add(rotateTransform);
@@ -101,7 +101,7 @@ namespace PDFNET
             // The left and top passed in are the centre point, so half the width and height are
             // taken off to place the block's top-left corner.
             Canvas.SetLeft(tb, leftPx - (widthPx / 2f)); // ← changeStamp時に更新される
-            Canvas.SetTop(tb, topPx - +(heightPx / 2f));
+            Canvas.SetTop(tb, topPx - (heightPx / 2f));
             tb.Tag = guidStr;
             tb.Focusable = true;
             tb.GotFocus += (s, e) =>
@@ -123,7 +123,7 @@ namespace PDFNET
             // TranslateTransform last lets dragging move the element in canvas space without being
             // rotated or scaled.
             var transformGroup = new TransformGroup();
-            var rotateTransform = new RotateTransform((double)Rotation);
+            var rotateTransform = new RotateTransform(Rotation);
             rotateTransform.CenterX = widthPx / 2;
             rotateTransform.CenterY = heightPx / 2;
             transformGroup.Children.Add(rotateTransform);
@@ -143,7 +143,7 @@ namespace PDFNET
             var element = (UIElement)sender;
             // The clicked element is added to the selection first, so the menu acts on it together
             // with anything already selected.
-            AddToSelection((System.Windows.FrameworkElement)(object)element);
+            AddToSelection((System.Windows.FrameworkElement)element);
             if (selectedElements.Count == 0)
                 return;
             var contextMenu = new ContextMenu();
@@ -181,10 +181,9 @@ namespace PDFNET
         {
             foreach (var el in elements)
             {
-                int value = 0;
                 // The lowest z-index is read again for each element from the stamp, text and
                 // rectangle tables. The element is also moved to index 0 of Children.
-                value = minOrder();
+                int value = minOrder();
                 canvasOverlay.Children.Remove(el);
                 canvasOverlay.Children.Insert(0, el);
                 changeZindex(el, value);
@@ -298,7 +297,7 @@ namespace PDFNET
             }
             // Bitmap images are tried first and return early. A metafile is only rendered when no
             // bitmap form is on the clipboard.
-            if (Clipboard.GetDataObject().GetDataPresent("EnhancedMetafile"))
+            if (Clipboard.GetDataObject().GetDataPresent(DataFormats.EnhancedMetafile))
             {
                 // エンハンスド メタファイルを保存する場合
                 saveClipBoard();
@@ -328,15 +327,15 @@ namespace PDFNET
             Marshal.FreeHGlobal(buffer);
 
             // メタファイルのサイズを取得
-            double widthInch = (header.rclFrame.right - header.rclFrame.left) / 100.0;
-            double heightInch = (header.rclFrame.bottom - header.rclFrame.top) / 100.0;
+            double widthMm = (header.rclFrame.right - header.rclFrame.left) / 100.0;
+            double heightMm = (header.rclFrame.bottom - header.rclFrame.top) / 100.0;
             // Device DPI comes from the reference device's pixel size over its size in
             // millimetres. For example, 1920 px across 508 mm gives 96 DPI.
-            double tempdpiX = header.szlDevice.cx / (header.szlMillimeters.cx / 25.4);
-            double tempdpiY = header.szlDevice.cy / (header.szlMillimeters.cy / 25.4);
+            double deviceDpiX = header.szlDevice.cx / (header.szlMillimeters.cx / 25.4);
+            double deviceDpiY = header.szlDevice.cy / (header.szlMillimeters.cy / 25.4);
             // A frame 50.8 mm wide at 96 DPI gives a pixel width of 192.
-            int pixelWidth = (int)((widthInch / 25.4) * tempdpiX);
-            int pixelHeight = (int)((heightInch / 25.4) * tempdpiY);
+            int pixelWidth = (int)((widthMm / 25.4) * deviceDpiX);
+            int pixelHeight = (int)((heightMm / 25.4) * deviceDpiY);
             using (var bitmap = new System.Drawing.Bitmap(pixelWidth, pixelHeight))
             using (var g = System.Drawing.Graphics.FromImage(bitmap))
             {
@@ -491,7 +490,7 @@ namespace PDFNET
             int pdfPixelHeight = 0;
             if (viewModel.PageVM.SelectedPage != null)
             {
-                if ((viewModel.PageVM.SelectedPage.PageImage as BitmapSource) is BitmapSource bmp)
+                if (viewModel.PageVM.SelectedPage.PageImage is BitmapSource bmp)
                 {
                     pdfPixelWidth = bmp.PixelWidth;
                     pdfPixelHeight = bmp.PixelHeight;
@@ -517,7 +516,7 @@ namespace PDFNET
                     break;
                 case ScaleMode.ShortSide:
                     // キャンバスの短辺
-                    int canvasShort = (int)Math.Min(this.ActualHeigtSize(), this.ActualWidthSize());
+                    int canvasShort = Math.Min(this.ActualHeigtSize(), this.ActualWidthSize());
                     // ShortSide fits the longest page side into the shortest window side, so the
                     // whole page stays visible. For example, a 600x900 window and a 1400 px page
                     // give a scale of about 0.43.
@@ -525,7 +524,7 @@ namespace PDFNET
                     break;
                 case ScaleMode.LongSide:
                     // キャンバスの長辺
-                    int canvasLong = (int)Math.Max(this.ActualHeigtSize(), this.ActualWidthSize());
+                    int canvasLong = Math.Max(this.ActualHeigtSize(), this.ActualWidthSize());
                     scale = (double)canvasLong / maxPdfPx;
                     break;
                 default:

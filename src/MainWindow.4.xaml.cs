@@ -76,15 +76,15 @@ namespace PDFNET
                         // The lookup matches by exact file name string, so the same file reached
                         // through a differently written path is not found and falls through to the
                         // bitmap size.
-                        DataSet1.DataTableStampRow? tss = vm.dataSet1.DataTableStamp.AsEnumerable()
+                        DataSet1.DataTableStampRow? stampRow = vm.dataSet1.DataTableStamp.AsEnumerable()
                             .FirstOrDefault(r => r.Field<string>("filename") == row.filename);
 
-                        if (tss != null)
+                        if (stampRow != null)
                         {
-                            short w4 = tss.Field<short>("width");
-                            short h4 = tss.Field<short>("height");
-                            w = w4 * pt2px();
-                            h = h4 * pt2px();
+                            short widthPt = stampRow.Field<short>("width");
+                            short heightPt = stampRow.Field<short>("height");
+                            w = widthPt * pt2px();
+                            h = heightPt * pt2px();
                         }
                         else
                         {
@@ -135,7 +135,7 @@ namespace PDFNET
                         double top = imageoffsety + row.Top * imagePage.ActualHeight;
                         // The row size is in points and WPF font size is in 1/96 inch units, so 12
                         // pt becomes 12*96/72 = 16.
-                        double sizeInPoints = row.Size * 96 / 72;
+                        double fontSizePx = row.Size * 96 / 72;
                         int colorARGB = row.ColorARGB;
                         double w = row.Width * imagePage.ActualWidth;
                         double h = row.Height * imagePage.ActualHeight;
@@ -152,24 +152,24 @@ namespace PDFNET
                         byte g = (byte)((colorARGB >> 8) & 0xFF);
                         byte b = (byte)((colorARGB) & 0xFF);
 
-                        SolidColorBrush brash = new SolidColorBrush(Color.FromArgb(255, r, g, b));
-                        SolidColorBrush Backbrash = new SolidColorBrush(Colors.Transparent);
+                        SolidColorBrush textBrush = new SolidColorBrush(Color.FromArgb(255, r, g, b));
+                        SolidColorBrush backBrush = new SolidColorBrush(Colors.Transparent);
                         var opacity = 1d;
                         // An ID containing "hidetext" is drawn as a faint red box with transparent
                         // text, marking the area instead of showing its content.
                         if (id.Contains("hidetext"))
                         {
-                            brash = new SolidColorBrush(Colors.Transparent);
-                            Backbrash = new SolidColorBrush(Colors.Red);
+                            textBrush = new SolidColorBrush(Colors.Transparent);
+                            backBrush = new SolidColorBrush(Colors.Red);
                             opacity = 0.2;
 
                         }
                         // Style is a bit field: 1 = bold, 2 = italic, 4 = underline. A value of 5,
                         // for example, is bold and underlined.
-                        short I = row.Style;
-                        bool boldBit1 = (I & 0x1) != 0;
-                        bool itaricBit2 = (I & 0x2) != 0;
-                        bool underlineBit3 = (I & 0x4) != 0;
+                        short style = row.Style;
+                        bool boldBit1 = (style & 0x1) != 0;
+                        bool itaricBit2 = (style & 0x2) != 0;
+                        bool underlineBit3 = (style & 0x4) != 0;
                         int rowZindex = row.zindex;
                         if (zindex < rowZindex) zindex = rowZindex;
 
@@ -177,13 +177,13 @@ namespace PDFNET
                         {
                             Text = text,
                             FontFamily = new FontFamily(fontFamilyName),
-                            FontSize = sizeInPoints,
-                            Foreground = brash,
+                            FontSize = fontSizePx,
+                            Foreground = textBrush,
                             FontWeight = boldBit1 ? FontWeights.Bold : FontWeights.Normal,
                             FontStyle = itaricBit2 ? FontStyles.Italic : FontStyles.Normal,
                             TextDecorations = underlineBit3 ? TextDecorations.Underline : null,
-                            Background = Backbrash,
-                            LineHeight = sizeInPoints * 1.2,
+                            Background = backBrush,
+                            LineHeight = fontSizePx * 1.2,
                             LineStackingStrategy = LineStackingStrategy.BlockLineHeight,
                             Opacity = opacity
                         };
@@ -205,7 +205,7 @@ namespace PDFNET
                         double top = imageoffsety + row.Top * imagePage.ActualHeight;
                         // For rectangles, Size holds the opacity and Style holds the stroke
                         // thickness in pixels.
-                        double ops = row.Size;
+                        double opacity = row.Size;
                         int colorARGB = row.ColorARGB;
                         double w = row.Width * imagePage.ActualWidth;
                         double h = row.Height * imagePage.ActualHeight;
@@ -221,24 +221,24 @@ namespace PDFNET
                         SolidColorBrush brash = new SolidColorBrush(Color.FromArgb(255, r, g, b));
                         int strokethickness = row.Style;
 
-                        Rectangle txt = new Rectangle
+                        Rectangle rect = new Rectangle
                         {
                             Height = h,
                             Width = w,
                             Stroke = brash,
                             StrokeThickness = strokethickness,
                             Fill = brash,
-                            Opacity = ops,
+                            Opacity = opacity,
                             Focusable = true
                         };
                         // An opacity of 0 means an outline-only rectangle. The fill is made
                         // transparent and opacity is reset to 1 so that the stroke stays visible.
-                        if (ops == 0.0)
+                        if (opacity == 0.0)
                         {
-                            txt.Fill = Brushes.Transparent;
-                            txt.Opacity = 1;
+                            rect.Fill = Brushes.Transparent;
+                            rect.Opacity = 1;
                         }
-                        setRectangleToCanvasOL(txt, left, top, id, rot, rowZindex);
+                        setRectangleToCanvasOL(rect, left, top, id, rot, rowZindex);
 
 
                     }
@@ -430,16 +430,16 @@ namespace PDFNET
 
             if(resolved.Count == 0) return;
             int fileloadindex = 0;
-            bool bpdffile = false;
+            bool hasProjectFile = false;
             foreach (string file in resolved)
             {
                 // The check is case-insensitive and matches ".pdfnet" anywhere in the path, not
                 // only at the end.
-                if (file.ToLower().Contains(@".pdfnet")) bpdffile = true; 
+                if (file.ToLower().Contains(@".pdfnet")) hasProjectFile = true; 
             }
             // A project file may only be opened into an empty session, because it replaces the
             // whole document instead of adding pages.
-            if(bpdffile && !viewModel.IsFirstDrop)
+            if(hasProjectFile && !viewModel.IsFirstDrop)
             {
                 MessageBox.Show("PDF編集ファイルは追加できません。新しく開いてください。");
                 return;
@@ -496,8 +496,8 @@ namespace PDFNET
                             viewModel.deleteTempPDFFile();
                             viewModel.IsFirstDrop = false;
                         }
-                        var pagenumbers = await viewModel.OnFilesDropped(new string[] { openf });
-                        foreach (var pageInfo in pagenumbers)
+                        var newPages = await viewModel.OnFilesDropped(new string[] { openf });
+                        foreach (var pageInfo in newPages)
                         {
                             // Only pages numbered above the highest page already shown are added,
                             // so pages returned again are not duplicated.
@@ -522,15 +522,15 @@ namespace PDFNET
                 }
 
             }
-            var reslist = new List<string>();
+            var remainingFiles = new List<string>();
             for (int k = fileloadindex; k < resolved.Count; k++)
             {
-                reslist.Add(resolved[k]);
+                remainingFiles.Add(resolved[k]);
             }
-            if (reslist.Count > 0)
+            if (remainingFiles.Count > 0)
             {
-                var pagenumbers = await viewModel.OnFilesDropped(reslist.ToArray());
-                foreach (var pageInfo in pagenumbers)
+                var newPages = await viewModel.OnFilesDropped(remainingFiles.ToArray());
+                foreach (var pageInfo in newPages)
                 {
                     if (pageInfo.PageNumber > viewModel.tempPDFMAXPageNumber)
                     {
@@ -805,7 +805,7 @@ namespace PDFNET
                 HorizontalContentAlignment = HorizontalAlignment.Left, 
             };
 
-            buttonpreview.Click += MenuItemBrowser_Click;
+            buttonpreview.Click += MenuItemPrintPreview_Click;
             stackpanel_printers.Children.Add(buttonpreview);
 
             foreach (var printer in names)
@@ -951,7 +951,7 @@ namespace PDFNET
                         if (targetIndex >= canvasOverlay.Children.Count)
                             targetIndex = canvasOverlay.Children.Count - 1;
 
-                        var newElement = canvasOverlay.Children[targetIndex] as UIElement;
+                        var newElement = canvasOverlay.Children[targetIndex];
                         if (newElement != null && newElement.Focusable)
                         {
                             Keyboard.Focus(newElement);  // フォーカスセット

@@ -276,7 +276,7 @@ public partial class MainWindow : Window
 
             window.Content = rootGrid;
 
-            // ⬇️ ③ Export ボタン追加
+            // Export ボタン
             Button exportButton = new Button
             {
                 Content = "Excel に出力",
@@ -319,7 +319,7 @@ public partial class MainWindow : Window
             Grid.SetRow(exportButton, 0);
             rootGrid.Children.Add(exportButton);
 
-            // ⬇️ DataGrid
+            // DataGrid
             DataGrid dataGrid = new DataGrid
             {
                 AutoGenerateColumns = true
@@ -565,10 +565,10 @@ public partial class MainWindow : Window
 
                         var hit = new SearchHit
                         {
-                            Type = HitType.PdfText,          // ★ 種別
+                            Type = HitType.PdfText,          // 種別
                             FilePath = viewModel.FirstFileName,
                             PageNumber = i,
-                            Rect = rectRot,                   // ★ 回転後 rect
+                            Rect = rectRot,                   // 回転後 rect
                             Text = w.Text
                         };
 
@@ -652,7 +652,7 @@ public partial class MainWindow : Window
             combobox_searchresult.IsDropDownOpen = true;
         }
 
-        // ★ 追加検索（別階層）
+        // 追加検索（別階層）
         if (viewModel.IsLicensed)
         {
             //　検索結果に下層の項目に表示
@@ -823,12 +823,12 @@ public partial class MainWindow : Window
 
     private void combobox_searchresult_DropDownOpened(object sender, EventArgs e)
     {
-        // 1. ご提示の XAML 通り、テンプレート要素から Popup を名前指定で取得
+        // 1. テンプレート要素から Popup を名前指定で取得
         if (combobox_searchresult.Template.FindName("PART_Popup", combobox_searchresult) is Popup popup)
         {
             // 2. アイテムの文字数から最適な幅を計算
-            const double MinWidth = 115;
-            const double MaxWidth = 300;
+            const double MinPopupWidth = 115;
+            const double MaxPopupWidth = 300;
             int maxCharCount = 0;
 
             foreach (var item in combobox_searchresult.Items)
@@ -841,7 +841,7 @@ public partial class MainWindow : Window
             // Width is estimated at 11 pixels per character of the longest item, then clamped to
             // 115..300. For example, 20 characters gives 220, and 40 characters caps at 300.
             double dynamicWidth = maxCharCount * 11.0;
-            double targetWidth = Math.Clamp(dynamicWidth, MinWidth, MaxWidth);
+            double targetWidth = Math.Clamp(dynamicWidth, MinPopupWidth, MaxPopupWidth);
 
 
             // 3. Popup内部の幅調整

@@ -341,19 +341,19 @@ namespace PDFNET
                     // PDF points are 1/72 inch and WPF units 1/96 inch, so a 12 pt font becomes 12
                     // × 96 / 72 = 16 units on screen.
                     double API2WPF = 96.0 / 72.0;
-                    double newValue = viewModel.WordVM.FontSize * API2WPF;
-                    // TextBlock を作成（--- newValue はAPI基準、そのため125%(=96(*0.72))をかけている
+                    double fontSize = viewModel.WordVM.FontSize * API2WPF;
+                    // TextBlock を作成（--- fontSize はAPI基準、そのため125%(=96(*0.72))をかけている
                     var tb = new TextBlock
                     {
                         Text = viewModel.WordVM.TextContent,//TBtext
                         FontFamily = viewModel.WordVM.FontFamily,//TBfontFamily
-                        FontSize = newValue,
+                        FontSize = fontSize,
                         Foreground = viewModel.WordVM.ForegroundBrush, //TBforegroundBrush,
                         FontWeight = viewModel.WordVM.FontWeight, // TBfontWeight,
                         FontStyle = viewModel.WordVM.FontStyle,   // TBfontStyle,
                         TextDecorations = viewModel.WordVM.TextBoxTextDecorations,   // TBtextBoxTextDecorations,
                         Background = Brushes.Transparent,
-                        LineHeight = newValue * 1.2, //一旦1.2倍
+                        LineHeight = fontSize * 1.2, //一旦1.2倍
                         LineStackingStrategy = LineStackingStrategy.MaxHeight,
                     };
 
@@ -430,8 +430,7 @@ namespace PDFNET
         private int ActualHeigtSize()
         {
             var actualHeight = this.ActualHeight;
-            var sumHeight = 0;
-            return (int)(actualHeight - sumHeight);
+            return (int)actualHeight;
         }
 
 
@@ -499,7 +498,7 @@ namespace PDFNET
             return;
         }
 
-        private void MenuItemBrowser_Click(object sender, RoutedEventArgs e)
+        private void MenuItemPrintPreview_Click(object sender, RoutedEventArgs e)
         {
 
             string tempPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "temp_print.pdf");
@@ -538,30 +537,30 @@ namespace PDFNET
 
             using (var doc = PdfiumViewer.PdfDocument.Load(PDFfile))
             {
-                var ds = new PrinterSettings
+                var printerSettings = new PrinterSettings
                 {
                     Copies = Copies
                 };
                 if(!string.IsNullOrEmpty(PrinterName))
                 {
-                    ds.PrinterName = PrinterName;
+                    printerSettings.PrinterName = PrinterName;
                 }
                 else
                 {
                     // A new PrinterSettings reports the system default printer, used when no name
                     // is given.
-                    ds.PrinterName = new PrinterSettings().PrinterName;
+                    printerSettings.PrinterName = new PrinterSettings().PrinterName;
                 }
 
                 // IsValid is false when the named printer is not installed; the exception reaches
                 // the caller unhandled here.
-                if (!ds.IsValid)
+                if (!printerSettings.IsValid)
                 {
-                    throw new InvalidOperationException(@"指定したプリンタ '" + ds.PrinterName + @"' は存在しません。");
+                    throw new InvalidOperationException(@"指定したプリンタ '" + printerSettings.PrinterName + @"' は存在しません。");
                 }
 
                 PrintDocument pd = doc.CreatePrintDocument();
-                pd.PrinterSettings = ds;
+                pd.PrinterSettings = printerSettings;
                 pd.Print();
             }
         }
@@ -714,7 +713,7 @@ namespace PDFNET
 
 
         /// <summary>
-        /// PDFNET.Worker.exe から UTF-8 JSON を受け取り、
+        /// PDFNETWorker.exe から UTF-8 JSON を受け取り、
         /// PaperInfo のリストにデシリアライズして返す。
         /// </summary>
         public List<PaperInfo> GetPaperInfosFromWorker()
@@ -802,9 +801,9 @@ namespace PDFNET
             // One hidden-text row per page, keyed by page number, so reopening edits the same row.
             string ID = $"hidetext_P{viewModel.PageVM.CurrentPage.Value}";
 
-            var foundrowa = dt.AsEnumerable().FirstOrDefault(r => r.Field<string>("ID") == ID); ;
+            var existingRow = dt.AsEnumerable().FirstOrDefault(r => r.Field<string>("ID") == ID); ;
             DataTableTextPlacementRow foundrow;
-            if (foundrowa == null)
+            if (existingRow == null)
             {
                 foundrow = dt.NewDataTableTextPlacementRow();
                 foundrow["Font"] = viewModel.WordVM.FontFamily;
@@ -828,7 +827,7 @@ namespace PDFNET
                 // hidden-text row for the page.
                 dt.AddDataTableTextPlacementRow(foundrow);
             }
-            else { foundrow = foundrowa; }
+            else { foundrow = existingRow; }
             //foundrowが書き換え対象。とりあえず一個しか保存しない
 
 
@@ -841,19 +840,19 @@ namespace PDFNET
             {
                 foundrow["Text"] = viewModel.WordVM.TextContent;
 
-                double newValue = 10;
+                double fontSize = 10;
 
                 var tb = new TextBlock
                 {
                     Text = viewModel.WordVM.TextContent,//TBtext
                     FontFamily = viewModel.WordVM.FontFamily,//TBfontFamily
-                    FontSize = newValue,
+                    FontSize = fontSize,
                     Foreground = viewModel.WordVM.ForegroundBrush, //TBforegroundBrush,
                     FontWeight = viewModel.WordVM.FontWeight, // TBfontWeight,
                     FontStyle = viewModel.WordVM.FontStyle,   // TBfontStyle,
                     TextDecorations = viewModel.WordVM.TextBoxTextDecorations,   // TBtextBoxTextDecorations,
                     Background = Brushes.Transparent,
-                    LineHeight = newValue * 1.2,
+                    LineHeight = fontSize * 1.2,
                     LineStackingStrategy = LineStackingStrategy.MaxHeight,
                 };
                 // Z-index 0 keeps hidden text beneath every stamp, which uses higher values.

@@ -202,9 +202,9 @@ namespace PDFNET
 
     }
 
-    private void OnEditPdfNetRequested(TreeItem obj)
+    private void OnEditPdfNetRequested(TreeItem item)
     {
-      OpenPdfNet(obj.PdfNetPath);
+      OpenPdfNet(item.PdfNetPath);
     }
 
     private async void OpenPdfNet(string pdfnetPath)
@@ -225,15 +225,15 @@ namespace PDFNET
       //入力を不可にする
       mainGrid.IsEnabled = false;
 
-      var p = new LoadingWindow();
+      var loadingWindow = new LoadingWindow();
       if (ownerWindow != null)
       {
-        p.Owner = ownerWindow;
+        loadingWindow.Owner = ownerWindow;
       }
-      p.Title = title;
-      p.textblock_msg.Text = message;
-      p.Show();
-      return p;
+      loadingWindow.Title = title;
+      loadingWindow.textblock_msg.Text = message;
+      loadingWindow.Show();
+      return loadingWindow;
 
     }
     private void hideProgresswindow(Window progressWindow)
@@ -449,8 +449,6 @@ namespace PDFNET
     private void HandleElementSelect(FrameworkElement fe)
     {
 
-      UIElement element = fe;
-
       // Ctrlキーが押されている場合は追加
       if (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl))
       {
@@ -472,7 +470,7 @@ namespace PDFNET
         this.selectedElements.Add(fe);
 
         this.SelectedElement = fe;
-        FocusManager.SetFocusedElement(FocusManager.GetFocusScope(element), element);
+        FocusManager.SetFocusedElement(FocusManager.GetFocusScope(fe), fe);
 
         if (fe is FrameworkElement _fe2)
         {
@@ -491,23 +489,22 @@ namespace PDFNET
 
       // UIからText等を取得
       string guid = tb.Tag.ToString();
-      var selectVals = viewModel.dataSet1.DataTableTextPlacement.FirstOrDefault(r => r.ID == guid);
+      var placementRow = viewModel.dataSet1.DataTableTextPlacement.FirstOrDefault(r => r.ID == guid);
 
       viewModel.WordVM.IssueCount = 1; //issueCountはSolidColorBrushのToolipで使う、日本語版で未使用
-      List<string> reservedFieldName = ReservedFieldNames(selectVals["FieldName"].ToString());
+      List<string> reservedFieldName = ReservedFieldNames(placementRow["FieldName"].ToString());
 
       // The dialog is modal. Only a true result writes anything back; cancelling leaves the text
       // and its row unchanged.
-      var wordWin = new wordWindow(viewModel.WordVM, reservedFieldName, selectVals, "");
+      var wordWin = new wordWindow(viewModel.WordVM, reservedFieldName, placementRow, "");
       if (wordWin.ShowDialog() == true)
       {
         // Masking with 0xFFFFFF drops alpha and keeps RGB. For example, A=255, R=0x12, G=0x34,
         // B=0x56 gives ToArgb 0xFF123456, a negative int, and masked 0x123456 (1193046).
         int nRGB = System.Drawing.Color.FromArgb(viewModel.WordVM.SelectedColor.Brush.Color.A, viewModel.WordVM.SelectedColor.Brush.Color.R, viewModel.WordVM.SelectedColor.Brush.Color.G, viewModel.WordVM.SelectedColor.Brush.Color.B).ToArgb() & 0xFFFFFF;
-        System.Windows.Media.Color.FromArgb(viewModel.WordVM.SelectedColor.Brush.Color.A, viewModel.WordVM.SelectedColor.Brush.Color.R, viewModel.WordVM.SelectedColor.Brush.Color.G, viewModel.WordVM.SelectedColor.Brush.Color.B);
 
         Brush _foregrundBrush = viewModel.WordVM.ForegroundBrush;
-        Brush _SolidColorBrush = Brushes.Transparent;
+        Brush _backgroundBrush = Brushes.Transparent;
 
         double _opasity = 1;
         // A name containing "hidetext" (ordinal, case-sensitive) is drawn as a translucent red
@@ -515,13 +512,13 @@ namespace PDFNET
         if (viewModel.WordVM.FieldName.Contains("hidetext"))
         {
           _foregrundBrush = new SolidColorBrush(Colors.Transparent);
-          _SolidColorBrush = new SolidColorBrush(Colors.Red);
+          _backgroundBrush = new SolidColorBrush(Colors.Red);
           _opasity = 0.2;
         }
         else
         {
           _foregrundBrush = viewModel.WordVM.ForegroundBrush;
-          _SolidColorBrush = Brushes.Transparent;
+          _backgroundBrush = Brushes.Transparent;
           _opasity = 1d;
         }
 
@@ -535,7 +532,7 @@ namespace PDFNET
         tb.FontWeight = viewModel.WordVM.FontWeight;
         tb.FontStyle = viewModel.WordVM.FontStyle;
         tb.TextDecorations = viewModel.WordVM.TextBoxTextDecorations;
-        tb.Background = _SolidColorBrush;
+        tb.Background = _backgroundBrush;
         // With BlockLineHeight every line takes exactly 1.2 times the font size. For example, 16
         // gives 19.2.
         tb.LineHeight = (_fontSize * 1.20);
@@ -547,9 +544,6 @@ namespace PDFNET
         if (row != null)
         {
           row["FieldName"] = viewModel.WordVM.FieldName;
-          string strValue = viewModel.WordVM.TextContent;
-          double nFontSize = viewModel.WordVM.SelectedFontSize;
-          string strFont = viewModel.WordVM.SelectedPdfFont;
 
           // Style is a bit set: bold 1, italic 2, underline 4. For example, bold plus underline
           // stores 5.
@@ -562,15 +556,11 @@ namespace PDFNET
           // The row keeps the size in points, while the TextBlock gets the converted value.
           row["Size"] = viewModel.WordVM.FontSize;
           row["ColorARGB"] = nRGB;
-          row["Text"] = strValue;
+          row["Text"] = viewModel.WordVM.TextContent;
           row["Style"] = nStyle;
 
-          var dpi = VisualTreeHelper.GetDpi(tb);
-          double _width = tb.ActualWidth;
-          double _height = tb.ActualHeight;
-
-          row["Width"] = _width;
-          row["Height"] = _height;
+          row["Width"] = tb.ActualWidth;
+          row["Height"] = tb.ActualHeight;
           row["FieldName"] = viewModel.WordVM.FieldName;
 
           // The edited flag is set only when a matching row was found.
@@ -600,7 +590,7 @@ namespace PDFNET
 
         FrameworkElement fe = (FrameworkElement)s;
 
-        // ★ダブルクリック時の特別処理
+        // ダブルクリック時の特別処理
         if (e.ClickCount == 2 && fe is TextBlock)
         {
           HandleDoubleClick(fe);  // ここで任意のダイアログを表示する関数を呼ぶ
@@ -726,12 +716,12 @@ namespace PDFNET
 
             #region 絶対座標 (canvasOverlay基準) → (正規化座標)
             // 1) 要素の左上座標を canvasOverlay から見た絶対座標にする
-            GeneralTransform t2 = null;
+            GeneralTransform toOverlay = null;
             try
             {
               // Throws when the element is no longer under canvasOverlay. That element is skipped
               // and its row keeps its old position.
-              t2 = targetElement.TransformToAncestor(canvasOverlay);
+              toOverlay = targetElement.TransformToAncestor(canvasOverlay);
             }
             catch
             {
@@ -739,7 +729,7 @@ namespace PDFNET
               continue;
             }
 
-            Point absPos = t2.Transform(new Point(0, 0));
+            Point absPos = toOverlay.Transform(new Point(0, 0));
             double absLeft = absPos.X;
             double absTop = absPos.Y;
 
