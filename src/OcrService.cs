@@ -289,13 +289,13 @@ namespace PDFNET
 
                 // Lines with no word starting at a matched offset produce no row.
                 if (!lineWords.Any()) continue;
-                var line2 = new LineInfo(lineWords);
+                var lineInfo = new LineInfo(lineWords);
 
             // OCR結果のピクセル位置（左上原点）を0.0～1.0の割合に変換
-            double left = line2.CenterX / SourceWidth;
-            double top = line2.CenterY / SourceHeight;
-            double width = line2.Width / SourceWidth;
-            double height = line2.Height / SourceHeight;
+            double left = lineInfo.CenterX / SourceWidth;
+            double top = lineInfo.CenterY / SourceHeight;
+            double width = lineInfo.Width / SourceWidth;
+            double height = lineInfo.Height / SourceHeight;
 
             // 縦長・横長に応じて短辺・長辺で割合に変換
             double minLen = Math.Min(SourceWidth, SourceHeight);
@@ -303,26 +303,26 @@ namespace PDFNET
 
         if (isPortrait)
             {
-                left = line2.CenterX / minLen;
-                top = line2.CenterY / maxLen;
-                width = line2.Width / minLen;
-                height = line2.Height / maxLen;
+                left = lineInfo.CenterX / minLen;
+                top = lineInfo.CenterY / maxLen;
+                width = lineInfo.Width / minLen;
+                height = lineInfo.Height / maxLen;
             }
             else
             {
-                left = line2.CenterX / maxLen;
-                top = line2.CenterY / minLen;
-                width = line2.Width / maxLen;
-                height = line2.Height / minLen;
+                left = lineInfo.CenterX / maxLen;
+                top = lineInfo.CenterY / minLen;
+                width = lineInfo.Width / maxLen;
+                height = lineInfo.Height / minLen;
             }
 
             // The smaller of width and height stands in for glyph height; when width is smaller,
             // the line is treated as vertical and turned 90 degrees.
-            double angleDeg = Math.Min(line2.Width, line2.Height);
-            int angle3 = 0;
-            if (angleDeg != line2.Height)
+            double glyphHeight = Math.Min(lineInfo.Width, lineInfo.Height);
+            int verticalRotation = 0;
+            if (glyphHeight != lineInfo.Height)
             {
-                angle3 = 90;
+                verticalRotation = 90;
                // swap
                double tempTop = top;
                top = left;
@@ -336,10 +336,10 @@ namespace PDFNET
             }
 
             // 最終回転角（ページ回転＋ユーザー回転＋補正）
-            var totalAngle = (angle + rotateByUser + angle3) % 360;
+            var totalAngle = (angle + rotateByUser + verticalRotation) % 360;
 
             // 平均ポイントサイズを推定
-            var avgFontSize = line2.Words.Average(w => OcrGeometryUtil.EstimateFontSizePt(
+            var avgFontSize = lineInfo.Words.Average(w => OcrGeometryUtil.EstimateFontSizePt(
                 w.Polygon,
                 totalAngle,
                 pageInfo.WidthPt,
@@ -367,7 +367,7 @@ namespace PDFNET
             row["Font"] = "Meiryo";
             row["Size"] = avgFontSize;  // 単語単位から推定した文字サイズ
             row["ColorARGB"] = colorARGB;
-            row["Text"] = line2.Text;
+            row["Text"] = lineInfo.Text;
             row["Top"] = top;
             row["Left"] = left;
             row["Style"] = style;
@@ -376,7 +376,7 @@ namespace PDFNET
             row["ID"] = fieldName;
             row["Width"] = width;
             row["Height"] = height;
-            row["Rotation"] = (rotateByUser + angle3) % 360;
+            row["Rotation"] = (rotateByUser + verticalRotation) % 360;
             // Every row from this method shares zindex 1, unlike the per-page counter in
             // LoadOcrJson_LINE.
             row["zindex"] = 1;
@@ -479,20 +479,20 @@ namespace PDFNET
                         hheight = height2 / minLen;
                     }
 
-                    // The image is assumed to be rendered at 150 DPI; hei is the page height in
+                    // The image is assumed to be rendered at 150 DPI; heightPt is the page height in
                     // points at that resolution.
-                    double percent = 150;
-                    var hei = height * (72.0 / percent);
+                    double dpi = 150;
+                    var heightPt = height * (72.0 / dpi);
 
-                    double angleDeg2 = Math.Min(width2, height2); // 文字高さ
+                    double glyphHeight = Math.Min(width2, height2); // 文字高さ
                     // Millimetres per pixel; it reduces to 25.4 / 150 ≈ 0.1693 whatever the page
                     // height.
-                    double scale = hei * 25.4 / 72 / height;
-                    int angle3 = 0;
+                    double scale = heightPt * 25.4 / 72 / height;
+                    int verticalRotation = 0;
 
-                    if (angleDeg2 != height2)
+                    if (glyphHeight != height2)
                     {
-                        angle3 = 90;
+                        verticalRotation = 90;
                         // swap
                         double tempTop = top;
                         top = left;
@@ -505,9 +505,9 @@ namespace PDFNET
 
                     // The constant converts millimetres to points (72 / 25.4). Example: 30 px
                     // gives 30 × 0.1693 × 2.835 × 0.8 ≈ 11.5 pt, which snaps to 12.
-                    double angleDeg = angleDeg2 * scale * 2.834645669291339;
-                    angleDeg = angleDeg * 0.8; // 文字サイズ補正
-                    angleDeg = SnapFontSize(angleDeg);
+                    double fontSize = glyphHeight * scale * 2.834645669291339;
+                    fontSize = fontSize * 0.8; // 文字サイズ補正
+                    fontSize = SnapFontSize(fontSize);
 
                     int colorARGB = 0;
                     int style = 0;
@@ -524,7 +524,7 @@ namespace PDFNET
 
                     var row = table.NewRow();
                     row["Font"] = "Meiryo";
-                    row["Size"] = angleDeg;
+                    row["Size"] = fontSize;
                     row["ColorARGB"] = colorARGB;
                     row["Text"] = text;
                     row["Top"] = top;
@@ -535,7 +535,7 @@ namespace PDFNET
                     row["ID"] = fieldName;
                     row["Width"] = wwidth;
                     row["Height"] = hheight;
-                    row["Rotation"] = (rotateByUser + angle3) % 360;
+                    row["Rotation"] = (rotateByUser + verticalRotation) % 360;
                     // The counter restarts on every page, so zindex orders lines only within a
                     // page.
                     row["zindex"] = count;
@@ -595,11 +595,11 @@ namespace PDFNET
 
             int angle = 0;
             //中心座標と幅・高さ
-            double width = width2 / 2;
-            double height = height2 / 2;
+            double centerX = width2 / 2;
+            double centerY = height2 / 2;
             {
-                double left = width / SourcePageWidth;
-                double top = height / SourcePageHeight;
+                double left = centerX / SourcePageWidth;
+                double top = centerY / SourcePageHeight;
                 double hLen = width2 / SourcePageWidth;
                 double vLen = height2 / SourcePageHeight;
 
@@ -685,8 +685,7 @@ namespace PDFNET
             var words = tokens.Select(w => new WordInfo(w, angle)).ToList();
             if (words.Count == 0) return null;
 
-            bool isV = DetectVerticalByFlow(words, angle);
-            return isV;
+            return DetectVerticalByFlow(words, angle);
         }
 
         /// <summary>

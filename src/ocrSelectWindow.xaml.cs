@@ -20,8 +20,8 @@ namespace PDFNET
         /// </summary>
         public bool IsLicensed = false;
         /// <summary>
-        /// None is a listed mode, but OkButton_Click never assigns it: an unchecked choice or
-        /// RbNone both yield Words.
+        /// None is assigned for RbNone, and the caller then skips placement; an unchecked choice
+        /// yields Words.
         /// </summary>
         public enum OcrMode { Content, Lines, Words, None }
         public OcrMode SelectedMode { get; private set; }
@@ -35,7 +35,7 @@ namespace PDFNET
         private void makePreview(string json, PageInfo pageinfo)
         {
             OcrService ocrService = new OcrService();
-            string name = "";
+            string wordTexts = "";
             bool isPortrait = true;
             bool isHorizontal = true;
             if (ocrSettingsViewModel.IsPaperLandscape)
@@ -53,19 +53,19 @@ namespace PDFNET
             // ends with a trailing break.
             foreach (DataSet1.DataTableTextPlacementRow dataRow in dataTableWord.Rows)
             {
-                name += dataRow["Text"].ToString() + "\r\n";
+                wordTexts += dataRow["Text"].ToString() + "\r\n";
             }
 
-            WordsText.Text = name;
+            WordsText.Text = wordTexts;
             DrawCanvas(WordsCanvas, dataTableWord, pageinfo, isPortrait);
-            string namelines = "";
+            string lineTexts = "";
 
             dataTableLine = ocrService.LoadOcrJson_LINE(json, pageinfo, isPortrait, isHorizontal, RotateByUser);
             foreach (DataSet1.DataTableTextPlacementRow dataRow in dataTableLine.Rows)
             {
-                namelines += dataRow["Text"].ToString() + "\r\n";
+                lineTexts += dataRow["Text"].ToString() + "\r\n";
             }
-            LinesText.Text = namelines;
+            LinesText.Text = lineTexts;
             DrawCanvas(LinesCanvas, dataTableLine, pageinfo, isPortrait);
 
             BuildExtractRate(dataTableWord, dataTableLine);
@@ -74,14 +74,14 @@ namespace PDFNET
             // reaches the bound TextBlock.
             ocrSettingsViewModel.ExtractRateLines = BuildExtractRate(dataTableWord, dataTableLine);
 
-            string namecont = "";
+            string contentTexts = "";
             dataTableContent = ocrService.LoadOcrJson_CONTENT(json, pageinfo);
             foreach (DataSet1.DataTableTextPlacementRow dataRow in dataTableContent.Rows)
             {
-                namecont += dataRow["Text"].ToString() + "\r\n";
+                contentTexts += dataRow["Text"].ToString() + "\r\n";
             }
 
-            ContentText.Text = namecont;
+            ContentText.Text = contentTexts;
             DrawCanvas(ContentCanvas, dataTableContent, pageinfo, isPortrait);
         }
 
@@ -119,12 +119,12 @@ namespace PDFNET
         {
             // The longer image side is scaled to the canvas size, so a 1000x1400 image on a 240
             // canvas becomes about 171x240 and keeps its aspect ratio.
-            double pageRatio = Math.Max(pageInfo.PageImage.Width, pageInfo.PageImage.Height); // PdfImageRatio値
+            double longerSide = Math.Max(pageInfo.PageImage.Width, pageInfo.PageImage.Height); // PdfImageRatio値
             System.Windows.Controls.Image imageControl = new System.Windows.Controls.Image
             {
                 Source = pageInfo.PageImage,
-                Width = canvas.Width * pageInfo.PageImage.Width / pageRatio,
-                Height = canvas.Height * pageInfo.PageImage.Height / pageRatio
+                Width = canvas.Width * pageInfo.PageImage.Width / longerSide,
+                Height = canvas.Height * pageInfo.PageImage.Height / longerSide
             };
 
             double wdth = imageControl.Width;
@@ -210,8 +210,8 @@ namespace PDFNET
 
                 // Left, Top, Width and Height are normalised fractions, with Left/Top as the box
                 // centre. The centre minus half the size gives the corner in canvas units.
-                Canvas.SetLeft(rect, (wdth * ((float)boxLeft - boxW / 2)));
-                Canvas.SetTop(rect, (hgt * ((float)boxTop - boxH / 2)));
+                Canvas.SetLeft(rect, (wdth * (boxLeft - boxW / 2)));
+                Canvas.SetTop(rect, (hgt * (boxTop - boxH / 2)));
                 textCanvas.Children.Add(rect);
             }
 
@@ -229,8 +229,8 @@ namespace PDFNET
             imageControl = new System.Windows.Controls.Image
             {
                 Source = rotated,
-                Width = canvas.Width * rotated.Width / pageRatio,
-                Height = canvas.Height * rotated.Height / pageRatio
+                Width = canvas.Width * rotated.Width / longerSide,
+                Height = canvas.Height * rotated.Height / longerSide
             };
 
             Canvas.SetLeft(imageControl, 0);
@@ -247,17 +247,17 @@ namespace PDFNET
         {
             InitializeComponent();
 
-            // ★ ViewModel を作る
+            // ViewModel を作る
             ocrSettingsViewModel = new OcrSettingsViewModel();
 
-            // ★ DataContext にセット（最重要）
+            // DataContext にセット
             this.DataContext = ocrSettingsViewModel;
 
             EditedJson = json;
             _pageinfo = pageinfo;
             IsLicensed = isLicensed;
 
-            // ★ OCR → ViewModel に値セット
+            // OCR → ViewModel に値セット
             ocrSettingsViewModel.SetPaperOrientationFromOcr(json);
             ocrSettingsViewModel.SetReadingFlowFromOcr(json, pageinfo);
             // RotateByUser must be set before makePreview, which reads it for both the boxes and
@@ -295,7 +295,6 @@ namespace PDFNET
         private void Button_Click(object sender, RoutedEventArgs e)
         {
             var jo = JObject.Parse(EditedJson); // 編集されたJSON取得
-            OcrService ocrService = new OcrService();
 
             // Grows by 90 per click with no wrap. NormalizeAngle is not applied here.
             RotateByUser = RotateByUser + 90;
