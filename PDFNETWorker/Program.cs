@@ -194,15 +194,15 @@ namespace PDFNETWorker
             return pages;
         }
 
-        /// <summary>画像の大きさ（ポイント）。ピクセル × 72 / 横 dpi。</summary>
+        /// <summary>画像の大きさ（ポイント）。ピクセル × 72 / dpi（幅は横、高さは縦の解像度）。</summary>
         public static (double w, double h) ImageSizePt(string path, XImage img)
         {
             // dpi 不明（PNG に pHYs なし・JFIF の単位なし）は WPF と同じく 96 dpi とする
-            var head = File.ReadAllBytes(path);
-            bool jfifWithoutUnit = head[0] == 0xFF && head[1] == 0xD8 && Encoding.ASCII.GetString(head, 6, 4) == "JFIF" && head[13] == 0;
-            bool png = Encoding.ASCII.GetString(head, 1, 3) == "PNG";
+            var bytes = File.ReadAllBytes(path);
+            bool jfifWithoutUnit = bytes[0] == 0xFF && bytes[1] == 0xD8 && Encoding.ASCII.GetString(bytes, 6, 4) == "JFIF" && bytes[13] == 0;
+            bool png = Encoding.ASCII.GetString(bytes, 1, 3) == "PNG";
             // 幅は横解像度、高さは縦解像度で割る（横と縦の dpi が違う画像も縦横比を保つ）
-            var (dpiX, dpiY) = png ? PngDpi(head) : !jfifWithoutUnit && img.HorizontalResolution > 0 ? (img.HorizontalResolution, img.VerticalResolution) : (96.0, 96.0);
+            var (dpiX, dpiY) = png ? PngDpi(bytes) : !jfifWithoutUnit && img.HorizontalResolution > 0 ? (img.HorizontalResolution, img.VerticalResolution) : (96.0, 96.0);
             return (img.PixelWidth * 72 / dpiX, img.PixelHeight * 72 / dpiY);
         }
 

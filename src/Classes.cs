@@ -57,8 +57,7 @@ namespace PDFNET
             CenterY = Y + Height / 2;
 
             // A token without span.offset throws here.
-            int offset = (int)w["span"]["offset"];
-            SpanOffset = offset;
+            SpanOffset = (int)w["span"]["offset"];
         }
         /// <summary>
         /// This overload takes the page rotation in degrees. It does not set SpanOffset or

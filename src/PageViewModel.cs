@@ -320,7 +320,7 @@ namespace PDFNET
                 using var proc = Process.Start(psi);
                 // 標準エラーも並行して読み、どちらのパイプが満杯になっても Worker が止まらないようにする
                 var stderrTask = proc.StandardError.ReadToEndAsync();
-                string stdout = proc.StandardOutput.ReadToEnd();
+                proc.StandardOutput.ReadToEnd();
                 proc.WaitForExit();
 
                 // Exit code 0 means the worker wrote the page list as JSON to tempJsonPath.

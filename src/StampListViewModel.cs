@@ -118,7 +118,7 @@ namespace PDFNET
                     OnPropertyChanged(nameof(StampWidthDIP));
                     // A manual edit that no longer matches the chosen seal clears the combo
                     // selection.
-                    CheckSealOptionConsistency(); // ※ギャップ修正
+                    CheckSealOptionConsistency();
                 }
             }
         }
@@ -134,7 +134,7 @@ namespace PDFNET
                     IsModified = true;
                     OnPropertyChanged(nameof(StampHeight));
                     OnPropertyChanged(nameof(StampHeightDIP));
-                    CheckSealOptionConsistency(); // ※ギャップ修正
+                    CheckSealOptionConsistency();
                 }
             }
         }
@@ -206,7 +206,7 @@ namespace PDFNET
                     OnPropertyChanged(nameof(StampHeightDIP));
                     (DeleteCommand as RelayCommand)?.RaiseCanExecuteChanged();
 
-                    // 🔽 ここがポイント：選択中スタンプから SealOption を復元する
+                    // 選択中スタンプから SealOption を復元する
                     if (value?.Row != null)
                     {
                         // Picks the first seal whose size matches within 0.25mm, or null if none

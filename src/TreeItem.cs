@@ -58,7 +58,7 @@ namespace PDFNET
                 // Folders are always shown and filtered recursively, even when nothing inside
                 // matches. A folder inside an archive is not a real directory, so having children
                 // also counts.
-                if (child.IsFolder == true || child.AllChildren.Count > 0)
+                if (child.IsFolder || child.AllChildren.Count > 0)
                 {
                     VisibleChildren.Add(child);
                     child.ApplyFilter(keyword);

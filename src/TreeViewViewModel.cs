@@ -234,7 +234,7 @@ namespace PDFNET
             catch (UnauthorizedAccessException) { }
             catch (Exception) { }
 
-            // ★ ここで初めてフィルタ適用
+            // ここで初めてフィルタ適用
             node.ApplyFilter(keyword);
         }
 

@@ -604,10 +604,10 @@ namespace PDFNET
                 menu.IsOpen = true;
             }
         }
-        private System.Windows.Controls.MenuItem CreateSortItem(string header, bool currentMode, TreeViewViewModel.SortMode mode)
+        private System.Windows.Controls.MenuItem CreateSortItem(string header, bool isCurrentMode, TreeViewViewModel.SortMode mode)
         {
             var item = new System.Windows.Controls.MenuItem { Header = header };
-            item.IsChecked = currentMode;
+            item.IsChecked = isCurrentMode;
             if (this.DataContext is TreeViewViewModel vm)
             {
                 item.Click += (_, __) =>
@@ -645,8 +645,6 @@ namespace PDFNET
                 var item = btn.DataContext as TreeItem;
                 if (item != null)
                 {
-                    string pdfPath = item.PdfPath;
-                    string pdfnetPath = item.PdfNetPath;
                     var viewModel = this.DataContext as TreeViewViewModel;
                     if (viewModel != null)
                     {
